@@ -292,3 +292,6 @@ public static class Dialogos
         return f?.TryGetLocalPath();
     }
 }
+
+/// <summary>El icono y el color de un mensaje.</summary>
+public enum TipoMensaje { Info, Aviso, Error }

@@ -221,3 +221,12 @@ public sealed class VentanaActualizar : Window
         catch (Exception ex) { await Dialogos.Mensaje(this, Idioma.T("error"), ex.Message, TipoMensaje.Error); }
     }
 }
+
+/// <summary>Una fila de la tabla de campos: el valor se edita, salvo si es calculado.</summary>
+public sealed class FilaCampo
+{
+    public string Id { get; init; } = "";
+    public string Etiqueta { get; init; } = "";
+    public string Valor { get; set; } = "";
+    public bool Calculado { get; init; }
+}

@@ -214,7 +214,7 @@ public sealed class VentanaOpciones : Window
             Text = titulo,
             FontSize = 16,
             FontWeight = FontWeight.SemiBold,
-            Foreground = B(Texto),
+            Foreground = B(Tema.Texto),
             Margin = new Thickness(0, 0, 0, 6),
         });
         foreach (var f in filas) p.Children.Add(f);
@@ -231,7 +231,7 @@ public sealed class VentanaOpciones : Window
             Content = Idioma.T(clave) + (pro ? "   ·  " + Idioma.T("pro.etiqueta") : ""),
             IsChecked = leer(),
             FontWeight = FontWeight.SemiBold,
-            Foreground = B(Texto),
+            Foreground = B(Tema.Texto),
             Margin = new Thickness(0),
             MinHeight = 28, // un toque más de aire
         };

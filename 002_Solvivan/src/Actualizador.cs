@@ -239,7 +239,7 @@ public static class Actualizador
 
         // Deepest paths are renamed first, so each parent still has its old name when its children
         // are moved. A child is renamed in place under its old parent path.
-        foreach (var c in plan.Carpetas.OrderByDescending(x => x.Viejo.Count(ch => ch == '\\')))
+        foreach (var c in plan.Carpetas.OrderByDescending(x => x.Viejo.Count(ch => ch == Path.DirectorySeparatorChar)))
         {
             var viejo = Path.Combine(expediente, c.Viejo);
             var nuevo = Path.Combine(expediente, Path.GetDirectoryName(c.Viejo) ?? "", Path.GetFileName(c.Nuevo));

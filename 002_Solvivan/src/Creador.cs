@@ -280,7 +280,7 @@ public static class Creador
     /// Una carpeta o un fichero se conserva si sus condiciones se cumplen. Si son varias
     /// directivas seguidas, han de cumplirse todas.
     /// </summary>
-    public static (string Resuelto, bool Copiar) EvaluarCondiciones(
+    public static (string nombre, bool ok) EvaluarCondiciones(
         string nombre, Dictionary<string, string> valores)
     {
         var copiar = true;

@@ -417,7 +417,7 @@ public static class Idioma
             "Entidad=TALDALIO --campo \"Nombre=Convenio master\" crea un proyecto sin abrir la ventana; " +
             "añade --sin-abrir para que no abra la carpeta. Sirve para scripts y para altas masivas. " +
             "Solvivan.exe --actualizar RUTA --campo Id=Valor actualiza un proyecto ya creado, y " +
-            "--rellenar FICHERO --proyecto RUTA rellena un documento suelto.",
+            "--rellenar FICHERO --expediente RUTA rellena un documento suelto.",
         ["marcas"] = "Marcas…",
         ["marcas.titulo"] = "Marcas de «{0}»",
         ["marcas.marca"] = "Marca",

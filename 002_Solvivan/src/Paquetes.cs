@@ -48,7 +48,7 @@ public static class Paquetes
         var raiz = Path.GetFullPath(destino).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
         foreach (var e in zip.Entries)
         {
-            var ruta = Path.GetFullPath(Path.Combine(destino, e.FullName.Replace('/', '\\')));
+            var ruta = Path.GetFullPath(Path.Combine(destino, e.FullName.Replace('/', Path.DirectorySeparatorChar)));
             // Entries whose resolved path falls outside the new template folder (for example
             // through "..") are skipped without any error.
             if (!ruta.StartsWith(raiz, StringComparison.OrdinalIgnoreCase)) continue; // fuera de la carpeta de destino
