@@ -55,8 +55,13 @@ public sealed class Entorno : IDisposable
         return p;
     }
 
+    /// <summary>Pone una licencia en memoria, sólo para esta prueba, para llegar a las opciones Pro.</summary>
+    public void Pro() => typeof(Licencia).GetProperty(nameof(Licencia.Actual))!
+        .SetValue(null, new DatosLicencia { Email = "prueba@example.com", Codigo = "MOLD-PRUEB-AAAAA-BBBBB-CCCCC" });
+
     public void Dispose()
     {
+        typeof(Licencia).GetProperty(nameof(Licencia.Actual))!.SetValue(null, null);
         if (configAntes is null) File.Delete(Config.Fichero); else File.WriteAllText(Config.Fichero, configAntes);
         if (registroAntes is null) File.Delete(Registro.Fichero); else File.WriteAllText(Registro.Fichero, registroAntes);
         try { Directory.Delete(Raiz, true); } catch { }
