@@ -29,6 +29,7 @@ public sealed partial class VentanaPrincipal : Window
     private readonly ContentControl cuerpo = new();
     private readonly TextBlock lbEstado = new() { FontSize = Tema.Pequena, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
     private readonly Button btVersion = new() { IsVisible = false, FontSize = Tema.Pequena, Padding = new Thickness(8, 0) };
+    private readonly Border barra;
     private Border? banner;
     private readonly Control?[] secciones = new Control?[3];
     private readonly List<Button> pestanas = [];
@@ -39,6 +40,13 @@ public sealed partial class VentanaPrincipal : Window
         Icon = App.IconoVentana;
         Width = 1100; Height = 780; MinWidth = 820; MinHeight = 560;
         btVersion.Classes.Add("enlace");
+        DockPanel.SetDock(btVersion, Dock.Right);
+        barra = new Border
+        {
+            BorderThickness = new Thickness(0, 1, 0, 0),
+            Child = new DockPanel { Margin = new Thickness(16, 6), Height = 24, Children = { btVersion, lbEstado } },
+        };
+        DockPanel.SetDock(barra, Dock.Bottom);
         Recargar();
         this.seccion = seccion is 1 or 2 ? seccion : 0;
         MostrarSeccion();
@@ -90,6 +98,8 @@ public sealed partial class VentanaPrincipal : Window
     private void Construir()
     {
         if (seccion == 2 && !op.EstadoExpedientes) seccion = 0;
+        // The status bar, the banner and the body outlive a rebuild: they leave the old root first.
+        if (Content is Panel viejo) viejo.Children.Clear();
         pestanas.Clear();
         var cabecera = new DockPanel { Background = Tema.B(Tema.Cabecera) };
         var marca = Tema.Fila(12);
@@ -121,25 +131,14 @@ public sealed partial class VentanaPrincipal : Window
         }
         cabecera.Children.Add(tabs);
 
-        var pie = new DockPanel { Margin = new Thickness(16, 6), Height = 24 };
-        DockPanel.SetDock(btVersion, Dock.Right);
-        if (btVersion.Parent is Panel anterior) anterior.Children.Remove(btVersion);
-        pie.Children.Add(btVersion);
-        pie.Children.Add(lbEstado);
-        var barra = new Border { Child = pie, BorderBrush = Tema.B(Tema.Borde), BorderThickness = new Thickness(0, 1, 0, 0), Background = Tema.B(Tema.Tarjeta) };
+        barra.BorderBrush = Tema.B(Tema.Borde);
+        barra.Background = Tema.B(Tema.Tarjeta);
 
         DockPanel.SetDock(cabecera, Dock.Top);
-        DockPanel.SetDock(barra, Dock.Bottom);
         var raiz = new DockPanel();
         raiz.Children.Add(cabecera);
         raiz.Children.Add(barra);
-        if (banner is not null)
-        {
-            if (banner.Parent is Panel p) p.Children.Remove(banner);
-            DockPanel.SetDock(banner, Dock.Top);
-            raiz.Children.Add(banner);
-        }
-        if (cuerpo.Parent is Panel q) q.Children.Remove(cuerpo);
+        if (banner is not null) raiz.Children.Add(banner);
         raiz.Children.Add(cuerpo);
         Content = raiz;
         MostrarSeccion();
@@ -272,6 +271,7 @@ public sealed partial class VentanaPrincipal : Window
         if (n == 0) return;
         var texto = new TextBlock { Text = Idioma.T("plazos.banner", n, op.DiasAviso), Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap };
         banner = new Border { Background = Tema.B(Tema.Ambar), Padding = new Thickness(18, 8), Child = texto };
+        DockPanel.SetDock(banner, Dock.Top);
         banner.PointerPressed += (_, _) => IrA(2);
         Construir();
     }
