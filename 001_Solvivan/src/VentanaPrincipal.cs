@@ -296,7 +296,7 @@ public sealed partial class VentanaPrincipal : Window
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
                 texto = await http.GetStringAsync(fichero);
             }
-            else texto = await File.ReadAllTextAsync(Config.Expandir(fichero));
+            else texto = File.ReadAllText(Config.Expandir(fichero));
             using var json = JsonDocument.Parse(texto);
             nueva = json.RootElement.GetProperty("version").GetString() ?? "";
             instalador = json.RootElement.TryGetProperty("url", out var u) ? u.GetString() ?? "" : "";
