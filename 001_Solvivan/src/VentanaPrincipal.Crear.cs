@@ -207,7 +207,7 @@ public sealed partial class VentanaPrincipal
             var valores = Valores();
             if (calculados.Count > 0)
             {
-                var errores = Calcular(p, valores);
+                var errores = Formulas.Calcular(p, valores);
                 foreach (var (id, caja) in calculados) caja.Text = valores.GetValueOrDefault(id) ?? "";
                 if (errores.Count > 0) Informar(Idioma.T("formula.fallo", string.Join("; ", errores)), true);
                 else if (falloFormula) Informar(Idioma.T("listo"));
@@ -227,13 +227,6 @@ public sealed partial class VentanaPrincipal
         return i > 0 ? Creador.Formatear(v, clave[(i + 1)..], Idioma.Actual) : v;
     }
 
-    /// <summary>Las fórmulas sobre los valores dados; devuelve los fallos.</summary>
-    private static List<string> Calcular(Plantilla p, Dictionary<string, string> valores)
-    {
-        try { return Formulas.Calcular(p, valores); }
-        catch (Exception ex) { return [ex.Message]; }
-    }
-
     /// <summary>Ctrl+Intro y el botón Crear.</summary>
     private async Task CrearAsync()
     {
@@ -242,11 +235,9 @@ public sealed partial class VentanaPrincipal
         var numero = (tbNumero.Text ?? "").Trim();
         var destino = Destino();
         if (p.UsaNumero && numero.Length == 0) { Informar(Idioma.T("numero.obligatorio"), true); return; }
-        if (op.CamposCalculados && Calcular(p, valores) is { Count: > 0 } errores)
-        {
-            Informar(Idioma.T("formula.fallo", string.Join("; ", errores)), true);
-            return;
-        }
+        // As on the command line, a formula that fails leaves its field alone and does not stop
+        // the creation; the form already showed why.
+        if (op.CamposCalculados) Formulas.Calcular(p, valores);
         if (Validador.Comprobar(p, valores, op) is { } fallo) { Informar(fallo, true); return; }
 
         var opciones = OpcionesCreacion.De(op);
@@ -386,7 +377,7 @@ public sealed partial class VentanaPrincipal
         try
         {
             var valores = Valores();
-            if (op.CamposCalculados) Calcular(p, valores);
+            if (op.CamposCalculados) Formulas.Calcular(p, valores);
             var copia = Path.Combine(Directory.CreateTempSubdirectory("solvivan-previa-").FullName, Path.GetFileName(docs[i]));
             File.Copy(Path.Combine(p.Arbol, docs[i]), copia);
             Creador.RellenarFichero(copia, Creador.PrepararValores(p, valores, tbNumero?.Text), OpcionesCreacion.De(op));

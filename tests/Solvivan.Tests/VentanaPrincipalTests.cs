@@ -51,6 +51,7 @@ public class VentanaPrincipalTests
     public void SinLicencia_NoHayProyectosNiSeAbrenSusSecciones()
     {
         using var e = new Entorno(new Opciones { EstadoExpedientes = true });
+        e.Plantilla("Convenio", [new Campo { Id = "Entidad" }]);
         var v = Abrir(2);
         Assert.DoesNotContain(Idioma.T("tab.expedientes"), v.GetVisualDescendants().OfType<Button>().Select(b => b.Content as string));
         Assert.Contains(Idioma.T("se.creara"), Textos(v));
