@@ -47,9 +47,8 @@ public sealed partial class VentanaPrincipal : Window
             Child = new DockPanel { Margin = new Thickness(16, 6), Height = 24, Children = { btVersion, lbEstado } },
         };
         DockPanel.SetDock(barra, Dock.Bottom);
-        Recargar();
         this.seccion = seccion is 1 or 2 ? seccion : 0;
-        MostrarSeccion();
+        Recargar();
 
         if (op.RecordarVentana && cfg.VentanaAncho is > 0 && cfg.VentanaAlto is > 0)
         {
