@@ -11,8 +11,6 @@ namespace Solvivan;
 /// </summary>
 public sealed partial class VentanaPrincipal
 {
-    private static readonly string[] Documentos =
-        [".docx", ".dotx", ".xlsx", ".xltx", ".pptx", ".potx", ".txt", ".md", ".csv", ".json", ".xml", ".html", ".htm", ".rtf", ".ini"];
     private static string FicheroHistorial => Path.Combine(Licencia.Carpeta, "historial.json");
     private const int MaxHistorial = 30;
 
@@ -368,7 +366,7 @@ public sealed partial class VentanaPrincipal
         if (PlantillaElegida is not { } p) return;
         var docs = Directory.Exists(p.Arbol)
             ? Directory.EnumerateFiles(p.Arbol, "*", SearchOption.AllDirectories)
-                .Where(f => Documentos.Contains(Path.GetExtension(f).ToLowerInvariant()))
+                .Where(f => Creador.Office.Concat(Creador.Texto).Contains(Path.GetExtension(f).ToLowerInvariant()))
                 .Select(f => Path.GetRelativePath(p.Arbol, f)).Order().ToList()
             : [];
         if (docs.Count == 0) { await Dialogos.Mensaje(this, Idioma.T("previa"), Idioma.T("previa.ninguno")); return; }

@@ -11,8 +11,8 @@ namespace Solvivan;
 /// </summary>
 public static class Creador
 {
-    private static readonly string[] Office = [".docx", ".dotx", ".xlsx", ".xltx", ".pptx", ".potx"];
-    private static readonly string[] Texto =
+    public static readonly string[] Office = [".docx", ".dotx", ".xlsx", ".xltx", ".pptx", ".potx"];
+    public static readonly string[] Texto =
         [".txt", ".md", ".csv", ".json", ".xml", ".html", ".htm", ".rtf", ".ini"];
 
     /// <summary>

@@ -1,5 +1,9 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(Solvivan.Tests.AppDePrueba))]
@@ -65,5 +69,28 @@ public sealed class Entorno : IDisposable
         if (configAntes is null) File.Delete(Config.Fichero); else File.WriteAllText(Config.Fichero, configAntes);
         if (registroAntes is null) File.Delete(Registro.Fichero); else File.WriteAllText(Registro.Fichero, registroAntes);
         try { Directory.Delete(Raiz, true); } catch { }
+    }
+}
+
+/// <summary>La ventana principal, manejada como lo haría quien la usa.</summary>
+public static class Pantalla
+{
+    public static VentanaPrincipal Abrir(int seccion = 0)
+    {
+        var v = new VentanaPrincipal(seccion, null);
+        v.Show();
+        Dispatcher.UIThread.RunJobs();
+        return v;
+    }
+
+    public static List<string> Textos(Window v) =>
+        v.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToList();
+
+    /// <summary>Pulsa el botón que lleva ese texto y deja que la ventana responda.</summary>
+    public static void Pulsar(Window v, string texto)
+    {
+        v.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == texto)
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
     }
 }

@@ -5,6 +5,8 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Xunit;
 
+using static Solvivan.Tests.Pantalla;
+
 namespace Solvivan.Tests;
 
 public class VentanaCrearTests
@@ -13,9 +15,7 @@ public class VentanaCrearTests
     {
         e.Plantilla("Obra", [new Campo { Id = "Nombre", Obligatorio = true }, new Campo { Id = "Cliente" }],
             new() { ["Doc {Nombre}.txt"] = "Obra {{Nombre}} para {{Cliente}}, n.º {{Numero}}" });
-        var v = new VentanaPrincipal(0, null);
-        v.Show();
-        return v;
+        return Pantalla.Abrir();
     }
 
     /// <summary>El control de la fila del formulario cuya etiqueta es ese texto.</summary>
@@ -25,16 +25,6 @@ public class VentanaCrearTests
         return ((Grid)l.Parent!).Children.Where(c => c != l && Grid.GetRow(c) == Grid.GetRow(l))
             .SelectMany(c => c.GetSelfAndVisualDescendants()).OfType<T>().First();
     }
-
-    private static void Pulsar(Window v, string texto)
-    {
-        v.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == texto)
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    private static List<string> Textos(Window v) =>
-        v.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToList();
 
     [AvaloniaFact]
     public void Crear_RellenaApuntaYSaleEnRecientes()

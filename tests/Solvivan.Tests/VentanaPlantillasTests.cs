@@ -5,6 +5,8 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Xunit;
 
+using static Solvivan.Tests.Pantalla;
+
 namespace Solvivan.Tests;
 
 public class VentanaPlantillasTests
@@ -13,12 +15,6 @@ public class VentanaPlantillasTests
 
     private static TextBox Caja(Window v, string texto) => De<TextBox>(v).First(t => t.Text == texto);
 
-    private static void Pulsar(Window v, string texto)
-    {
-        De<Button>(v).First(b => b.Content as string == texto).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
-
     private static Window Dialogo(Window v, string texto)
     {
         var d = v.OwnedWindows.Single();
@@ -26,20 +22,12 @@ public class VentanaPlantillasTests
         return d;
     }
 
-    private static VentanaPrincipal Abrir()
-    {
-        var v = new VentanaPrincipal(1, null);
-        v.Show();
-        Dispatcher.UIThread.RunJobs();
-        return v;
-    }
-
     [AvaloniaFact]
     public void EditarYGuardar_EscribePlantillaJson()
     {
         using var e = new Entorno();
         var p = e.Plantilla("Obra", [new Campo { Id = "Cliente", Etiqueta = "Cliente", Patron = "^x$", Formula = "1" }]);
-        var v = Abrir();
+        var v = Abrir(1);
         Caja(v, "Obra").Text = "Obra nueva";
         Caja(v, "{Numero} {Nombre}").Text = "{Numero} {Cliente}";
 
@@ -69,7 +57,7 @@ public class VentanaPlantillasTests
         using var e = new Entorno();
         e.Plantilla("A", []);
         e.Plantilla("B", []);
-        var v = Abrir();
+        var v = Abrir(1);
         Pulsar(v, Idioma.T("pl.nueva"));
         Pulsar(Dialogo(v, Idioma.T("pro.limite", 2)), Idioma.T("si"));
 
@@ -85,7 +73,7 @@ public class VentanaPlantillasTests
     {
         using var e = new Entorno();
         e.Plantilla("A", []);
-        var v = Abrir();
+        var v = Abrir(1);
         Pulsar(v, Idioma.T("pl.nueva"));
         var d = Dialogo(v, Idioma.T("pl.nueva.nombre"));
         De<TextBox>(d).Single().Text = "Obra/menor";
@@ -104,7 +92,7 @@ public class VentanaPlantillasTests
         using var e = new Entorno(new Opciones { AvisoEdicionConcurrente = true });
         e.Pro();
         var p = e.Plantilla("Obra", []);
-        var v = Abrir();
+        var v = Abrir(1);
         File.SetLastWriteTimeUtc(p.FicheroJson, DateTime.UtcNow.AddMinutes(5));
         Caja(v, "Obra").Text = "Cambiada";
 

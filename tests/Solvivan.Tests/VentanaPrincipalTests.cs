@@ -5,22 +5,13 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Xunit;
 
+using static Solvivan.Tests.Pantalla;
+
 namespace Solvivan.Tests;
 
 /// <summary>La ventana principal al arrancar: secciones, menú, idioma, tema, plazos y versiones.</summary>
 public class VentanaPrincipalTests
 {
-    private static List<string> Textos(Window v) =>
-        v.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToList();
-
-    private static VentanaPrincipal Abrir(int seccion = 0)
-    {
-        var v = new VentanaPrincipal(seccion, null);
-        v.Show();
-        Dispatcher.UIThread.RunJobs();
-        return v;
-    }
-
     private static MenuItem Menu(Window v, string texto) =>
         ((MenuFlyout)v.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == "⋯").Flyout!)
             .Items.OfType<MenuItem>().SelectMany(m => m.Items.OfType<MenuItem>().Prepend(m))

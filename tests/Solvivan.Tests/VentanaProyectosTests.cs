@@ -5,20 +5,12 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Xunit;
 
+using static Solvivan.Tests.Pantalla;
+
 namespace Solvivan.Tests;
 
 public class VentanaProyectosTests
 {
-    private static List<string> Textos(Window v) =>
-        v.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToList();
-
-    private static void Pulsar(Window v, string texto)
-    {
-        v.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == texto)
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
-
     private static string Crear(Entorno e, Plantilla p, string numero, string nombre, string tipo = "") =>
         Creador.Crear(p, new Dictionary<string, string> { ["Nombre"] = nombre, ["Tipo"] = tipo }, numero, e.Destino,
             new OpcionesCreacion { Condiciones = true }).Ruta;
@@ -26,14 +18,6 @@ public class VentanaProyectosTests
     private static Plantilla Obra(Entorno e, List<string>? fases = null) => e.Plantilla("Obra",
         [new Campo { Id = "Nombre" }, new Campo { Id = "Tipo" }],
         new() { ["Contrato.txt"] = "{{Nombre}}", ["Planos/"] = "", ["{si Tipo=obra} Licencia.txt"] = "L" }, fases: fases);
-
-    private static VentanaPrincipal Abrir()
-    {
-        var v = new VentanaPrincipal(2, null);
-        v.Show();
-        Dispatcher.UIThread.RunJobs();
-        return v;
-    }
 
     [AvaloniaFact]
     public void Lista_MuestraElEstadoDeCadaProyecto()
@@ -46,7 +30,7 @@ public class VentanaProyectosTests
         File.Delete(Path.Combine(ana, "Contrato.txt"));
         File.WriteAllText(Path.Combine(luis, "Planos", "p1.txt"), "");
 
-        var v = Abrir();
+        var v = Abrir(2);
         var textos = Textos(v);
         Assert.Contains("26.01 Ana", textos);
         Assert.Contains(Idioma.T("ex.completo"), textos);
@@ -67,7 +51,7 @@ public class VentanaProyectosTests
         using var e = new Entorno(new Opciones { EstadoExpedientes = true });
         e.Pro();
         Obra(e);
-        var v = Abrir();
+        var v = Abrir(2);
         Assert.Contains(Idioma.T("ex.ninguno", e.Destino), Textos(v));
         v.Close();
     }
@@ -78,7 +62,7 @@ public class VentanaProyectosTests
         using var e = new Entorno(new Opciones { EstadoExpedientes = true, Fases = true });
         e.Pro();
         var ruta = Crear(e, Obra(e, ["Oferta", "Obra", "Cierre"]), "26.01", "Ana");
-        var v = Abrir();
+        var v = Abrir(2);
 
         Pulsar(v, Idioma.T("ex.cambiar.fase"));
         var dialogo = Assert.Single(v.OwnedWindows);
@@ -97,7 +81,7 @@ public class VentanaProyectosTests
         using var e = new Entorno(new Opciones { EstadoExpedientes = true, Archivar = true });
         e.Pro();
         var ruta = Crear(e, Obra(e), "26.01", "Ana");
-        var v = Abrir();
+        var v = Abrir(2);
 
         Pulsar(v, Idioma.T("ex.archivar"));
         var dialogo = Assert.Single(v.OwnedWindows);
@@ -115,7 +99,7 @@ public class VentanaProyectosTests
         e.Pro();
         Obra(e);
         var ruta = Directory.CreateDirectory(Path.Combine(e.Destino, "26.09 A mano")).FullName;
-        var v = Abrir();
+        var v = Abrir(2);
 
         Pulsar(v, Idioma.T("ex.cambiar.fase"));
         var dialogo = Assert.Single(v.OwnedWindows);
