@@ -110,7 +110,7 @@ public sealed partial class VentanaPrincipal : Window
         DockPanel.SetDock(marca, Dock.Left);
         cabecera.Children.Add(marca);
 
-        var menu = new Button { Content = "⋯", FontSize = Tema.Grande, Foreground = Brushes.White, Background = Brushes.Transparent, Margin = new Thickness(8, 0, 14, 0), VerticalAlignment = VerticalAlignment.Center };
+        var menu = new Button { Content = "⋯", FontSize = Tema.Grande, Foreground = Brushes.White, Background = Brushes.Transparent, Margin = new Thickness(8, 0, 14, 0), VerticalAlignment = VerticalAlignment.Center, Classes = { "pestana" } };
         menu.Flyout = Menu();
         DockPanel.SetDock(menu, Dock.Right);
         cabecera.Children.Add(menu);
@@ -145,7 +145,7 @@ public sealed partial class VentanaPrincipal : Window
 
     private Button Pestana(string clave, int n)
     {
-        var b = new Button { Content = Idioma.T(clave), FontSize = Tema.Seccion, Padding = new Thickness(14, 6), Tag = n };
+        var b = new Button { Content = Idioma.T(clave), FontSize = Tema.Seccion, Padding = new Thickness(14, 6), Tag = n, Classes = { "pestana" } };
         b.Click += (_, _) => IrA(n);
         pestanas.Add(b);
         return b;
@@ -163,9 +163,11 @@ public sealed partial class VentanaPrincipal : Window
     {
         foreach (var b in pestanas)
         {
+            // The active tab takes the «primario» style, which keeps its colours under the pointer.
             var activa = (int)b.Tag! == seccion;
-            b.Background = activa ? Tema.B(Tema.Acento) : Brushes.Transparent;
-            b.Foreground = activa ? Brushes.White : Tema.B(Tema.CabeceraSuave);
+            b.Classes.Set("primario", activa);
+            if (activa) { b.ClearValue(BackgroundProperty); b.ClearValue(ForegroundProperty); }
+            else { b.Background = Brushes.Transparent; b.Foreground = Tema.B(Tema.CabeceraSuave); }
         }
         // Each section is built once per Construir, so switching back keeps what was typed.
         secciones[seccion] ??= seccion switch { 1 => SeccionPlantillas(), 2 => SeccionProyectos(), _ => SeccionCrear() };
