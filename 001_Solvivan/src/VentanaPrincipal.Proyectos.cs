@@ -224,10 +224,8 @@ public sealed partial class VentanaPrincipal
     /// </summary>
     private int EscribirCsvProyectos(string ruta)
     {
-        static string Celda(string s) =>
-            s.IndexOfAny([';', '"', '\n', '\r']) >= 0 ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
         var sb = new StringBuilder();
-        void Linea(IEnumerable<string> celdas) => sb.Append(string.Join(";", celdas.Select(Celda))).Append("\r\n");
+        void Linea(IEnumerable<string> celdas) => sb.Append(string.Join(";", celdas.Select(Registro.Celda))).Append("\r\n");
 
         var campos = plantillas.SelectMany(p => p.Campos).Select(c => c.Id).DistinctBy(Claves.Normalizar).ToList();
         Linea(new[] { "plantilla", "ex.nombre", "ex.fase", "ex.plazo", "ex.estado" }.Select(k => Idioma.T(k)).Concat(campos));

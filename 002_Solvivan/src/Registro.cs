@@ -16,13 +16,13 @@ public static class Registro
     {
         var nuevo = !File.Exists(Fichero);
         var linea = string.Join(";", new[] { DateTime.Now.ToString("yyyy-MM-dd HH:mm"), plantilla, numero ?? "", nombre, ruta }
-            .Select(Campo)) + Environment.NewLine;
+            .Select(Celda)) + Environment.NewLine;
         File.AppendAllText(Fichero, (nuevo ? "fecha;plantilla;numero;nombre;ruta" + Environment.NewLine : "") + linea,
             new UTF8Encoding(false));
     }
 
     /// <summary>Entre comillas si lleva el separador, comillas o saltos de línea.</summary>
-    private static string Campo(string s) =>
+    public static string Celda(string s) =>
         s.IndexOfAny([';', '"', '\n', '\r']) >= 0 ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
 
     /// <summary>Parte una línea CSV respetando las comillas dobles.</summary>
