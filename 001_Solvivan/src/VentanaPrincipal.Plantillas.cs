@@ -132,13 +132,9 @@ public sealed partial class VentanaPrincipal
             ItemsSource = filas, AutoGenerateColumns = false, CanUserSortColumns = false, CanUserReorderColumns = false,
             SelectionMode = DataGridSelectionMode.Single, MinHeight = 140, GridLinesVisibility = DataGridGridLinesVisibility.Horizontal,
         };
-        // Idioma has no «pl.campo.tipo»…: those headers fall back to the word before «:» in «col.*»,
-        // and «col.opciones» has none, so that one takes «op.titulo» (Opciones / Options).
-        string Cabecera(string clave, string col)
-        {
-            var t = T(clave);
-            return t != clave ? t : T(col) is var c && c.IndexOf(':') is > 0 and < 20 and var i ? c[..i] : T("op.titulo");
-        }
+        // Idioma has no header text for these columns: they take the word before «:» in their «col.*»
+        // help, and «col.opciones», which has none, takes «op.titulo» (Opciones / Options).
+        string Cabecera(string col) => T(col) is var c && c.IndexOf(':') is > 0 and < 20 and var i ? c[..i] : T("op.titulo");
         void Columna(string propiedad, string cabecera, string? col, bool casilla = false, double ancho = 1)
         {
             var h = new TextBlock { Text = cabecera };
@@ -152,14 +148,14 @@ public sealed partial class VentanaPrincipal
         Columna("Etiqueta", T("pl.campo.etiqueta"), "col.etiqueta", ancho: 1.5);
         if (op.TiposDeCampo)
         {
-            Columna("Tipo", Cabecera("pl.campo.tipo", "col.tipo"), "col.tipo", ancho: 0.8);
-            Columna("Opciones", Cabecera("pl.campo.opciones", "col.opciones"), "col.opciones", ancho: 1.2);
+            Columna("Tipo", Cabecera("col.tipo"), "col.tipo", ancho: 0.8);
+            Columna("Opciones", Cabecera("col.opciones"), "col.opciones", ancho: 1.2);
         }
         Columna("Obligatorio", T("pl.campo.obligatorio"), "col.oblig", true);
         Columna("Historial", T("pl.campo.historial"), "col.hist", true);
         Columna("Defecto", T("pl.campo.defecto"), "col.defecto");
-        if (op.Validacion) Columna("Patron", Cabecera("pl.campo.patron", "col.patron"), "col.patron");
-        if (op.CamposCalculados) Columna("Formula", Cabecera("pl.campo.formula", "col.formula"), "col.formula", ancho: 1.2);
+        if (op.Validacion) Columna("Patron", Cabecera("col.patron"), "col.patron");
+        if (op.CamposCalculados) Columna("Formula", Cabecera("col.formula"), "col.formula", ancho: 1.2);
         if (op.Plazos) Columna("Plazo", T("pl.campo.plazo"), null, true);
         var botonesCampos = Tema.Fila(0,
             Tema.Secundario(T("pl.campo.anadir"), () =>
