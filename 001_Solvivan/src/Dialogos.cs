@@ -20,14 +20,14 @@ public static class Dialogos
 {
     /// <summary>
     /// Shared window setup: centred on its owner, hidden from the taskbar, and with its height
-    /// following the content, so alto is only a starting value.
+    /// following the content; only a resizable window keeps alto, as a fixed height would win.
     /// </summary>
     private static Window Base(string titulo, double ancho, double alto, bool fijo = true)
     {
         Window w = new()
         {
             Title = titulo,
-            Width = ancho, Height = alto,
+            Width = ancho, Height = fijo ? double.NaN : alto,
             MinWidth = 320, MinHeight = 160,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             CanResize = !fijo,

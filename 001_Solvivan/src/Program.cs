@@ -66,9 +66,10 @@ internal static class Program
             : args.Contains("--ver-ayuda") ? 5
             : args.Contains("--ver-licencia") ? 6 : 0;
         // The loop stops one short of the end so args[i + 1] always exists; a trailing «--destino»
-        // with no value is ignored, and if repeated the last one wins.
+        // with no value is ignored, and if repeated the last one wins. A relative path is taken from
+        // the current folder, as on the command line.
         for (int i = 0; i < args.Length - 1; i++)
-            if (args[i] == "--destino") Destino = args[i + 1];
+            if (args[i] == "--destino") Destino = Path.GetFullPath(args[i + 1]);
 
         return BuildAvaloniaApp()
             .StartWithClassicDesktopLifetime(args);

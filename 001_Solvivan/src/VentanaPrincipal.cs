@@ -3,6 +3,7 @@ using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
@@ -60,10 +61,10 @@ public sealed partial class VentanaPrincipal : Window
         else WindowStartupLocation = WindowStartupLocation.CenterScreen;
 
         Closing += (_, _) => RecordarVentana();
-        KeyDown += Atajos;
+        // Tunnel: the window sees its shortcuts before the focused box (Ctrl+Intro in a «lista»).
+        AddHandler(KeyDownEvent, Atajos, RoutingStrategies.Tunnel);
         Opened += async (_, _) =>
         {
-            AvisarPlazos();
             switch (seccion)
             {
                 case 3: await AbrirOpciones(); break;
@@ -89,6 +90,8 @@ public sealed partial class VentanaPrincipal : Window
         lbEstado.Foreground = Tema.B(Tema.TextoSuave);
         Array.Clear(secciones);
         alFiltrar = null;
+        banner = null;
+        AvisarPlazos();
         Construir();
         Informar(avisosPlantillas.Count > 0 ? string.Join("  ·  ", avisosPlantillas) : Idioma.T("listo"), avisosPlantillas.Count > 0);
     }
@@ -235,6 +238,7 @@ public sealed partial class VentanaPrincipal : Window
     private async Task AbrirOpciones()
     {
         var v = new VentanaOpciones(cfg);
+        var antes = cfg.Plantillas;
         if (!await v.ShowDialog<bool>(this)) return;
         var nueva = cfg.CarpetaPlantillas;
         if (nueva != v.CarpetaPlantillasAntes && plantillas.Count > 0
@@ -245,12 +249,30 @@ public sealed partial class VentanaPrincipal : Window
             {
                 Directory.CreateDirectory(nueva);
                 foreach (var p in plantillas)
-                    Directory.Move(p.Carpeta, Path.Combine(nueva, Path.GetFileName(p.Carpeta)));
+                    Mover(p.Carpeta, Path.Combine(nueva, Path.GetFileName(p.Carpeta)));
             }
-            catch (Exception ex) { await Dialogos.Mensaje(this, Idioma.T("error"), ex.Message, TipoMensaje.Error); }
+            catch (Exception ex)
+            {
+                cfg.Plantillas = antes;   // las plantillas siguen donde estaban
+                await Dialogos.Mensaje(this, Idioma.T("error"), ex.Message, TipoMensaje.Error);
+            }
         }
         cfg.Guardar();
         Recargar();
+    }
+
+    /// <summary>Mueve una carpeta; a otro disco, donde Directory.Move no llega, la copia y borra la original.</summary>
+    private static void Mover(string origen, string destino)
+    {
+        try { Directory.Move(origen, destino); }
+        catch (IOException) when (Directory.Exists(origen) && !Directory.Exists(destino))
+        {
+            foreach (var d in Directory.GetDirectories(origen, "*", SearchOption.AllDirectories).Prepend(origen))
+                Directory.CreateDirectory(Path.Combine(destino, Path.GetRelativePath(origen, d)));
+            foreach (var f in Directory.GetFiles(origen, "*", SearchOption.AllDirectories))
+                File.Copy(f, Path.Combine(destino, Path.GetRelativePath(origen, f)));
+            Directory.Delete(origen, true);
+        }
     }
 
     private async Task AbrirLicencia()
@@ -274,7 +296,6 @@ public sealed partial class VentanaPrincipal : Window
         banner = new Border { Background = Tema.B(Tema.Ambar), Padding = new Thickness(18, 8), Child = texto };
         DockPanel.SetDock(banner, Dock.Top);
         banner.PointerPressed += (_, _) => IrA(2);
-        Construir();
     }
 
     /// <summary>

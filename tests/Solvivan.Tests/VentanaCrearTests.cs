@@ -1,5 +1,9 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -59,6 +63,8 @@ public class VentanaCrearTests
         Pulsar(v, Idioma.T("crear"));
 
         var dialogo = Assert.Single(v.OwnedWindows);
+        var cancelar = dialogo.GetVisualDescendants().OfType<Button>().Last();   // el alto sigue al contenido
+        Assert.True(cancelar.TranslatePoint(new(0, cancelar.Bounds.Height), dialogo)!.Value.Y <= dialogo.ClientSize.Height);
         var opciones = dialogo.GetVisualDescendants().OfType<Button>().Select(b => b.Content as string).ToList();
         Assert.Contains(Idioma.T("existe.sobrescribir"), opciones);
         Assert.Contains(Idioma.T("existe.otro"), opciones);
@@ -69,6 +75,23 @@ public class VentanaCrearTests
         Assert.StartsWith("Obra Ana", File.ReadAllText(Path.Combine(carpeta, "Doc Ana.txt")));
         Assert.False(Directory.Exists(carpeta + " (2)"));
         Assert.Single(Registro.Recientes());
+        v.Close();
+    }
+
+    [AvaloniaFact]
+    public void CtrlIntroEnUnaLista_CreaSinSaltoDeLinea()
+    {
+        using var e = new Entorno(new Opciones { Atajos = true, TiposDeCampo = true, Listas = true });
+        e.Pro();
+        e.Plantilla("Obra", [new Campo { Id = "Nombre" }, new Campo { Id = "Lotes", Tipo = "lista" }]);
+        var v = Pantalla.Abrir();
+        Fila<TextBox>(v, "Nombre").Text = "Ana";
+        var lotes = Fila<TextBox>(v, "Lotes");
+        lotes.Text = "A";
+        lotes.Focus();
+        v.KeyPress(Key.Enter, RawInputModifiers.Control, PhysicalKey.Enter, null);
+        Assert.Equal("A", lotes.Text);
+        Assert.True(Directory.Exists(Path.Combine(e.Destino, "26.01 Ana")));
         v.Close();
     }
 

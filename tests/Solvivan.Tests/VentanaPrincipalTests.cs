@@ -84,7 +84,33 @@ public class VentanaPrincipalTests
         Creador.Crear(p, new Dictionary<string, string> { ["Fin"] = DateTime.Today.AddDays(2).ToString("yyyy-MM-dd") }, null, e.Destino);
         Creador.Crear(p, new Dictionary<string, string> { ["Fin"] = DateTime.Today.AddDays(30).ToString("yyyy-MM-dd") }, null, e.Destino);
         var v = Abrir();
+        var aviso = Idioma.T("plazos.banner", 1, 5);
+        Assert.Contains(aviso, Textos(v));
+        Menu(v, "English").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));   // se rehace con la ventana
+        Dispatcher.UIThread.RunJobs();
+        Assert.DoesNotContain(aviso, Textos(v));
         Assert.Contains(Idioma.T("plazos.banner", 1, 5), Textos(v));
+        v.Close();
+        Idioma.Elegir("es");
+    }
+
+    [AvaloniaFact]
+    public void MoverPlantillas_SiFallaSeQuedaLaCarpetaAnterior()
+    {
+        using var e = new Entorno();
+        e.Plantilla("Obra", [new Campo { Id = "Nombre" }]);
+        var v = Abrir();
+        Menu(v, Idioma.T("menu.opciones")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        var opciones = Assert.Single(v.OwnedWindows);
+        var fichero = Path.Combine(e.Raiz, "fichero.txt");
+        File.WriteAllText(fichero, "");
+        opciones.GetVisualDescendants().OfType<TextBox>().First(t => t.Text == e.Plantillas).Text = Path.Combine(fichero, "Nueva");
+        Pulsar(opciones, Idioma.T("guardar"));
+        Pulsar(Assert.Single(v.OwnedWindows), Idioma.T("si"));
+        Pulsar(Assert.Single(v.OwnedWindows), Idioma.T("aceptar"));   // el error
+        Assert.Equal(e.Plantillas, Config.Cargar().Plantillas);
+        Assert.True(File.Exists(Path.Combine(e.Plantillas, "Obra", "plantilla.json")));
         v.Close();
     }
 
