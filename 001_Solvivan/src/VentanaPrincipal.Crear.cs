@@ -25,7 +25,8 @@ public sealed partial class VentanaPrincipal
     private readonly List<(Campo campo, Func<string> leer)> entradas = [];
     private readonly Dictionary<string, TextBox> calculados = [];
     private readonly Dictionary<string, AutoCompleteBox> conHistorial = [];
-    private bool calculando, falloFormula;
+    private bool calculando;
+    private string falloFormula = "";
 
     /// <summary>La plantilla elegida en Crear; antes de elegir, la primera.</summary>
     private Plantilla? PlantillaElegida => elegida ?? plantillas.FirstOrDefault();
@@ -191,7 +192,8 @@ public sealed partial class VentanaPrincipal
     private Dictionary<string, string> Valores()
     {
         var v = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var (c, leer) in entradas) v[c.Id] = leer();
+        // A calculated field takes only what Formulas.Calcular gives it, as on the command line.
+        foreach (var (c, leer) in entradas.Where(x => !calculados.ContainsKey(x.campo.Id))) v[c.Id] = leer();
         return v;
     }
 
@@ -207,9 +209,10 @@ public sealed partial class VentanaPrincipal
             {
                 var errores = Formulas.Calcular(p, valores);
                 foreach (var (id, caja) in calculados) caja.Text = valores.GetValueOrDefault(id) ?? "";
-                if (errores.Count > 0) Informar(Idioma.T("formula.fallo", string.Join("; ", errores)), true);
-                else if (falloFormula) Informar(Idioma.T("listo"));
-                falloFormula = errores.Count > 0;
+                // Reported when it changes, so a later keystroke does not hide «Creado …».
+                var fallo = string.Join("; ", errores);
+                if (fallo != falloFormula) Informar(fallo.Length > 0 ? Idioma.T("formula.fallo", fallo) : Idioma.T("listo"), fallo.Length > 0);
+                falloFormula = fallo;
             }
             var todos = Creador.PrepararValores(p, valores, tbNumero?.Text);
             lbSeCreara.Text = Creador.LimpiarNombre(Creador.SustituirEnNombre(p.Patron, clave => Marca(clave, todos)));

@@ -436,7 +436,12 @@ public static class Creador
         sb.AppendLine("|---|---|");
         if (!string.IsNullOrWhiteSpace(numero)) sb.AppendLine($"| {(inglés ? "Number" : "Número")} | {numero} |");
         foreach (var c in p.Campos)
-            sb.AppendLine($"| {c.EtiquetaVisible} | {(campos.TryGetValue(c.Id, out var v) ? v : "")} |");
+        {
+            // A list goes on one line, as in names; «\|» keeps a bar from splitting the cell.
+            var v = campos.TryGetValue(c.Id, out var x) ? x : "";
+            if (v.Contains('\n') || v.Contains(";;")) v = string.Join(", ", Bloques.Elementos(v));
+            sb.AppendLine($"| {c.EtiquetaVisible} | {v.Replace("|", "\\|")} |");
+        }
         sb.AppendLine();
         sb.AppendLine("## " + (inglés ? "Contents" : "Contenido"));
         sb.AppendLine();

@@ -50,7 +50,7 @@ public class BloquesTests
             P("{{#Lotes}}") + P("Lote {{.1}}: {{.2}} de {{Cliente}}") + P("{{/Lotes}}") + P("Fin"));
 
         var r = Creador.Crear(p, new Dictionary<string, string> { ["Cliente"] = "A&B", ["Lotes"] = lotes }, "7",
-            e.Destino, new OpcionesCreacion { Listas = true });
+            e.Destino, new OpcionesCreacion { Listas = true, Indice = true });
 
         Assert.Equal("Cliente: A&B\n1. Obra (100) A&B\n2. Luz (50) A&B\nFin\n",
             File.ReadAllText(Path.Combine(r.Ruta, "lotes.txt")));
@@ -60,6 +60,7 @@ public class BloquesTests
         Assert.Equal(4 + 2 + 1, Cuenta(xml, "<w:p>"));   // the mark-only paragraphs are gone
         var texto = string.Join("/", Regex.Matches(xml, "<w:t>([^<]*)</w:t>").Select(m => m.Groups[1].Value).Where(t => t.Length > 0));
         Assert.Equal("1/Obra/2/Luz/Lote Obra: 100 de A&amp;B/Lote Luz: 50 de A&amp;B/Fin", texto);
+        Assert.Contains("| Lotes | Obra \\| 100, Luz\\|50 |\n", File.ReadAllText(Path.Combine(r.Ruta, "LEEME.md")).ReplaceLineEndings("\n"));
     }
 
     [Theory]

@@ -96,6 +96,26 @@ public class VentanaCrearTests
     }
 
     [AvaloniaFact]
+    public void FormulaQueFalla_CreaSinValorYAvisaUnaVez()
+    {
+        using var e = new Entorno(new Opciones { CamposCalculados = true });
+        e.Pro();
+        e.Plantilla("Obra", [new Campo { Id = "PBL" }, new Campo { Id = "Anios" }, new Campo { Id = "Total", Formula = "redondear(PBL * Anios * 1.21, 2)" }],
+            new() { ["total.txt"] = "Total: {{Total}}" }, patron: "{Numero}");
+        var v = Pantalla.Abrir();
+        Fila<TextBox>(v, "PBL").Text = "1000,50";
+        Fila<TextBox>(v, "Anios").Text = "2";
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("2421.21", Fila<TextBox>(v, "Total (calculado)").Text);
+        Fila<TextBox>(v, "Anios").Text = "x";
+        Dispatcher.UIThread.RunJobs();
+        Pulsar(v, Idioma.T("crear"));
+        Assert.Equal("Total: {{Total}}", File.ReadAllText(Path.Combine(e.Destino, "26.01", "total.txt")));
+        Assert.Contains(Textos(v), t => t.StartsWith("Creado 26.01"));
+        v.Close();
+    }
+
+    [AvaloniaFact]
     public void SinObligatorioNiNumero_AvisaYNoCrea()
     {
         using var e = new Entorno();
