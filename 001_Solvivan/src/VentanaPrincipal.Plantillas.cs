@@ -142,7 +142,8 @@ public sealed partial class VentanaPrincipal
             var b = new Binding(propiedad) { Mode = BindingMode.TwoWay };
             tabla.Columns.Add(casilla
                 ? new DataGridCheckBoxColumn { Header = h, Binding = b, Width = DataGridLength.Auto }
-                : new DataGridTextColumn { Header = h, Binding = b, Width = new DataGridLength(ancho, DataGridLengthUnitType.Star) });
+                // A minimum width, so that with every column on the grid scrolls sideways instead of cutting them.
+                : new DataGridTextColumn { Header = h, Binding = b, Width = new DataGridLength(ancho, DataGridLengthUnitType.Star), MinWidth = 110 * ancho });
         }
         Columna("Id", T("pl.campo.id"), "col.id");
         Columna("Etiqueta", T("pl.campo.etiqueta"), "col.etiqueta", ancho: 1.5);
@@ -195,8 +196,9 @@ public sealed partial class VentanaPrincipal
             arbol.Items.Add(raiz);
             arbol.SelectedItem = reelegido;
         }
-        // The folder that receives new folders and documents: the selected one, a selected file's own, or the root.
-        string CarpetaElegida() => RutaElegida() is { } r ? (Directory.Exists(r) ? r : Path.GetDirectoryName(r)!) : actual!.Arbol;
+        // The folder that receives new folders and documents: the selected one, a selected file's own, or the root,
+        // which is Arbol even before it exists.
+        string CarpetaElegida() => RutaElegida() is { } r && r != actual!.Arbol ? (Directory.Exists(r) ? r : Path.GetDirectoryName(r)!) : actual!.Arbol;
         arbol.DoubleTapped += (_, _) => { if (RutaElegida() is { } r && File.Exists(r)) Plataforma.Abrir(r); };
         var botonesArbol = Tema.Fila(0,
             Tema.Secundario(T("arbol.carpeta"), () => Hacer(async () =>

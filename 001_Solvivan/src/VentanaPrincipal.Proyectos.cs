@@ -2,8 +2,10 @@ using System.Text;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 
 namespace Solvivan;
 
@@ -83,7 +85,18 @@ public sealed partial class VentanaPrincipal
         Boton("ex.abrir", e => { Plataforma.Abrir(e.Ruta); return Task.CompletedTask; }, true);
         if (op.Fases) Boton("ex.cambiar.fase", CambiarFaseProyecto);
         if (op.ActualizarExpediente) Boton("ex.actualizar", ActualizarProyecto);
-        if (op.RellenarSuelto) Boton("ex.rellenar", RellenarProyecto);
+        if (op.RellenarSuelto)
+        {
+            Boton("ex.rellenar", e => RellenarProyecto(e));
+            // Documents dropped on the list, rows or empty part, go to the selected project, as with the button.
+            DragDrop.SetAllowDrop(proyTabla, true);
+            proyTabla.Background = Brushes.Transparent;
+            proyTabla.AddHandler(DragDrop.DropEvent, async (_, ev) =>
+            {
+                if (ProyectoElegido is { } e && ev.DataTransfer.TryGetFiles() is { Length: > 0 } f)
+                    await RellenarProyecto(e, f.Select(x => x.TryGetLocalPath()).OfType<string>().ToList());
+            });
+        }
         if (op.Archivar) Boton("ex.archivar", ArchivarProyecto);
         if (op.ExportarLista) botones.Children.Add(Tema.Secundario(Idioma.T("ex.exportar"), async () => await ExportarProyectos()));
 
@@ -193,11 +206,11 @@ public sealed partial class VentanaPrincipal
         CargarProyectos();
     }
 
-    /// <summary>Copia al proyecto los documentos elegidos y los rellena con sus datos.</summary>
-    private async Task RellenarProyecto(Expediente e)
+    /// <summary>Copia al proyecto los documentos elegidos (o soltados) y los rellena con sus datos.</summary>
+    private async Task RellenarProyecto(Expediente e, IReadOnlyList<string>? soltados = null)
     {
         if (Marcador.Leer(e.Ruta) is null) { await Dialogos.Mensaje(this, Idioma.T("ex.rellenar"), Idioma.T("ex.sin.marcador"), TipoMensaje.Aviso); return; }
-        var ficheros = await Dialogos.ElegirFicheros(this, Idioma.T("ex.rellenar.elige"), true);
+        var ficheros = soltados ?? await Dialogos.ElegirFicheros(this, Idioma.T("ex.rellenar.elige"), true);
         if (ficheros.Count == 0) return;
         List<string> hechos = [], errores = [];
         foreach (var f in ficheros)

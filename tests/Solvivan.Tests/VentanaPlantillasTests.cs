@@ -105,4 +105,34 @@ public class VentanaPlantillasTests
         Assert.Equal("Cambiada", Plantilla.Cargar(p.Carpeta).Nombre);
         v.Close();
     }
+
+    [AvaloniaFact]
+    public void NuevaCarpetaEnLaRaiz_SinArbol_LaCreaDentroDeArbol()
+    {
+        using var e = new Entorno();
+        var p = e.Plantilla("Obra", []);
+        Directory.Delete(p.Arbol);
+        var v = Abrir(1);
+        var arbol = De<TreeView>(v).Single();
+        arbol.SelectedItem = arbol.Items[0];
+        Pulsar(v, Idioma.T("arbol.carpeta"));
+        var d = v.OwnedWindows.Single();
+        De<TextBox>(d).Single().Text = "Extra";
+        Pulsar(d, Idioma.T("aceptar"));
+        Assert.True(Directory.Exists(Path.Combine(p.Arbol, "Extra")));
+        Assert.False(Directory.Exists(Path.Combine(p.Carpeta, "Extra")));
+        v.Close();
+    }
+
+    [AvaloniaFact]
+    public void TablaDeCampos_ConTodasLasColumnas_SeDesplazaEnVezDeEstrecharlas()
+    {
+        using var e = new Entorno(new Opciones { TiposDeCampo = true, Validacion = true, CamposCalculados = true, Plazos = true });
+        e.Pro();
+        e.Plantilla("Obra", [new Campo { Id = "Entidad" }]);
+        var v = Abrir(1);
+        var tabla = De<DataGrid>(v).Single();
+        Assert.True(tabla.Columns.Sum(c => c.ActualWidth) > tabla.Bounds.Width);
+        v.Close();
+    }
 }

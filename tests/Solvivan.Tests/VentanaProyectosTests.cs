@@ -1,4 +1,8 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Input.Raw;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -53,6 +57,27 @@ public class VentanaProyectosTests
         Obra(e);
         var v = Abrir(2);
         Assert.Contains(Idioma.T("ex.ninguno", e.Destino), Textos(v));
+        v.Close();
+    }
+
+    [AvaloniaFact]
+    public void SoltarUnDocumentoEnLaLista_LoRellenaEnElElegido()
+    {
+        using var e = new Entorno(new Opciones { EstadoExpedientes = true, RellenarSuelto = true });
+        e.Pro();
+        var ruta = Crear(e, Obra(e), "26.01", "Ana");
+        var suelto = Path.Combine(e.Raiz, "Carta.txt");
+        File.WriteAllText(suelto, "Para {{Nombre}}");
+        var v = Abrir(2);
+        var tabla = v.GetVisualDescendants().OfType<DataGrid>().Single();
+        tabla.SelectedIndex = 0;
+        var datos = new DataTransfer();
+        datos.Add(DataTransferItem.CreateFile(v.StorageProvider.TryGetFileFromPathAsync(new Uri(suelto)).Result!));
+        var punto = tabla.TranslatePoint(new(20, tabla.Bounds.Height - 20), v)!.Value;   // bajo las filas
+        v.DragDrop(punto, RawDragEventType.DragEnter, datos, DragDropEffects.Copy, RawInputModifiers.None);
+        v.DragDrop(punto, RawDragEventType.Drop, datos, DragDropEffects.Copy, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Para Ana", File.ReadAllText(Path.Combine(ruta, "Carta.txt")));
         v.Close();
     }
 
