@@ -93,7 +93,7 @@ public static class Actualizador
         if (!valores.TryGetValue(Claves.Normalizar(nombre), out var v)) return null;
         // Las listas viven en el expediente como varias líneas (las de su marcador) o como «;;» (los
         // campos de la llamada): un nombre de carpeta no admite saltos de línea.
-        if (v.Contains('\n') || v.Contains(";;")) v = string.Join(", ", Bloques.Elementos(v));
+        v = Bloques.EnUnaLinea(v);
         return fmt.Length == 0 ? v : Creador.Formatear(v, fmt, op.Idioma);
     }
 

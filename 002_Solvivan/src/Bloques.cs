@@ -24,6 +24,11 @@ public static class Bloques
         (valor ?? "").Replace(";;", "\n").Split('\n')
             .Select(e => e.Trim()).Where(e => e.Length > 0).ToList();
 
+    /// <summary>Un valor de lista en una línea, sus elementos unidos con comas (nombres, índice); otro
+    /// valor, tal cual.</summary>
+    public static string EnUnaLinea(string valor) =>
+        valor.Contains('\n') || valor.Contains(";;") ? string.Join(", ", Elementos(valor)) : valor;
+
     /// <summary>Expande los bloques de un fichero de texto. Un bloque cuyo campo no tiene valor se
     /// queda tal cual; una lista vacía lo quita. Una marca de bloque sola en su línea se va con
     /// la línea.</summary>

@@ -189,8 +189,7 @@ public static class Creador
         }
 
         // Los valores con varios elementos se unen con comas.
-        if (valor.Contains('\n') || valor.Contains(";;"))
-            valor = string.Join(", ", Bloques.Elementos(valor));
+        valor = Bloques.EnUnaLinea(valor);
 
         return formato.Length == 0 ? valor : Formatear(valor, formato, op.Idioma);
     }
@@ -438,8 +437,7 @@ public static class Creador
         foreach (var c in p.Campos)
         {
             // A list goes on one line, as in names; «\|» keeps a bar from splitting the cell.
-            var v = campos.TryGetValue(c.Id, out var x) ? x : "";
-            if (v.Contains('\n') || v.Contains(";;")) v = string.Join(", ", Bloques.Elementos(v));
+            var v = Bloques.EnUnaLinea(campos.TryGetValue(c.Id, out var x) ? x : "");
             sb.AppendLine($"| {c.EtiquetaVisible} | {v.Replace("|", "\\|")} |");
         }
         sb.AppendLine();
