@@ -225,6 +225,7 @@ public sealed partial class VentanaPrincipal
     {
         var i = op.MarcasConFormato ? clave.IndexOfAny(Creador.Separadores) : -1;
         if (!valores.TryGetValue(Claves.Normalizar(i > 0 ? clave[..i] : clave), out var v)) return null;
+        v = Bloques.EnUnaLinea(v);
         return i > 0 ? Creador.Formatear(v, clave[(i + 1)..], Idioma.Actual) : v;
     }
 

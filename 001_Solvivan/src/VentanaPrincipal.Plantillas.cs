@@ -143,7 +143,7 @@ public sealed partial class VentanaPrincipal
             tabla.Columns.Add(casilla
                 ? new DataGridCheckBoxColumn { Header = h, Binding = b, Width = DataGridLength.Auto }
                 // A minimum width, so that with every column on the grid scrolls sideways instead of cutting them.
-                : new DataGridTextColumn { Header = h, Binding = b, Width = new DataGridLength(ancho, DataGridLengthUnitType.Star), MinWidth = 110 * ancho });
+                : new DataGridTextColumn { Header = h, Binding = b, Width = new DataGridLength(ancho, DataGridLengthUnitType.Star), MinWidth = 120 * ancho });
         }
         Columna("Id", T("pl.campo.id"), "col.id");
         Columna("Etiqueta", T("pl.campo.etiqueta"), "col.etiqueta", ancho: 1.5);

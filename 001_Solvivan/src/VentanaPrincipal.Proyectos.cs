@@ -88,12 +88,12 @@ public sealed partial class VentanaPrincipal
         if (op.RellenarSuelto)
         {
             Boton("ex.rellenar", e => RellenarProyecto(e));
-            // Documents dropped on the list, rows or empty part, go to the selected project, as with the button.
+            // A document dropped on a row goes to that row's project; on the empty part, to the selected one.
             DragDrop.SetAllowDrop(proyTabla, true);
             proyTabla.Background = Brushes.Transparent;
             proyTabla.AddHandler(DragDrop.DropEvent, async (_, ev) =>
             {
-                if (ProyectoElegido is { } e && ev.DataTransfer.TryGetFiles() is { Length: > 0 } f)
+                if ((((ev.Source as StyledElement)?.DataContext as FilaProyecto)?.Expediente ?? ProyectoElegido) is { } e && ev.DataTransfer.TryGetFiles() is { Length: > 0 } f)
                     await RellenarProyecto(e, f.Select(x => x.TryGetLocalPath()).OfType<string>().ToList());
             });
         }

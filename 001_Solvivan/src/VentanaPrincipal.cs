@@ -88,6 +88,7 @@ public sealed partial class VentanaPrincipal : Window
         Title = Idioma.T("app");
         Background = Tema.B(Tema.Fondo);
         lbEstado.Foreground = Tema.B(Tema.TextoSuave);
+        if (btVersion.Tag is string nueva) btVersion.Content = Idioma.T("version.nueva", nueva);
         Array.Clear(secciones);
         alFiltrar = null;
         banner = null;
@@ -330,6 +331,7 @@ public sealed partial class VentanaPrincipal : Window
         catch { return; }   // sin versión que leer no se avisa de nada
 
         btVersion.Content = Idioma.T("version.nueva", nueva);
+        btVersion.Tag = nueva;   // Recargar rewrites the link in the chosen language
         btVersion.Foreground = Tema.B(Tema.Acento);
         btVersion.IsVisible = true;
         btVersion.Click += async (_, _) =>

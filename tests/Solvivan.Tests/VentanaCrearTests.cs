@@ -79,19 +79,21 @@ public class VentanaCrearTests
     }
 
     [AvaloniaFact]
-    public void CtrlIntroEnUnaLista_CreaSinSaltoDeLinea()
+    public void UnaLista_SeVeEnUnaLineaYCtrlIntroCreaSinSaltoDeLinea()
     {
         using var e = new Entorno(new Opciones { Atajos = true, TiposDeCampo = true, Listas = true });
         e.Pro();
-        e.Plantilla("Obra", [new Campo { Id = "Nombre" }, new Campo { Id = "Lotes", Tipo = "lista" }]);
+        e.Plantilla("Obra", [new Campo { Id = "Nombre" }, new Campo { Id = "Lotes", Tipo = "lista" }], patron: "{Numero} {Nombre} {Lotes}");
         var v = Pantalla.Abrir();
         Fila<TextBox>(v, "Nombre").Text = "Ana";
         var lotes = Fila<TextBox>(v, "Lotes");
-        lotes.Text = "A";
+        lotes.Text = "A\nB";
         lotes.Focus();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains("26.01 Ana A, B", Pantalla.Textos(v));   // «Se creará», en una línea como la carpeta
         v.KeyPress(Key.Enter, RawInputModifiers.Control, PhysicalKey.Enter, null);
-        Assert.Equal("A", lotes.Text);
-        Assert.True(Directory.Exists(Path.Combine(e.Destino, "26.01 Ana")));
+        Assert.Equal("A\nB", lotes.Text);
+        Assert.True(Directory.Exists(Path.Combine(e.Destino, "26.01 Ana A, B")));
         v.Close();
     }
 

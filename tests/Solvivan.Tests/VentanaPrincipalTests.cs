@@ -126,7 +126,11 @@ public class VentanaPrincipalTests
             Opciones = new() { Actualizaciones = true, UrlActualizaciones = e.Raiz } }.Guardar();
         var v = Abrir();
         Assert.Equal(enlace, v.GetVisualDescendants().OfType<Button>().Any(b => b.IsVisible && b.Content as string == Idioma.T("version.nueva", version)));
+        Menu(v, "English").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));   // el enlace se rehace en inglés
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(enlace, v.GetVisualDescendants().OfType<Button>().Any(b => b.IsVisible && b.Content as string == Idioma.T("version.nueva", version)));
         v.Close();
+        Idioma.Elegir("es");
     }
 
     [AvaloniaFact]

@@ -61,23 +61,34 @@ public class VentanaProyectosTests
     }
 
     [AvaloniaFact]
-    public void SoltarUnDocumentoEnLaLista_LoRellenaEnElElegido()
+    public void SoltarUnDocumento_EnUnaFilaVaASuProyectoYFueraAlElegido()
     {
         using var e = new Entorno(new Opciones { EstadoExpedientes = true, RellenarSuelto = true });
         e.Pro();
-        var ruta = Crear(e, Obra(e), "26.01", "Ana");
+        var p = Obra(e);
+        var ana = Crear(e, p, "26.01", "Ana");
+        var luis = Crear(e, p, "26.02", "Luis");
         var suelto = Path.Combine(e.Raiz, "Carta.txt");
         File.WriteAllText(suelto, "Para {{Nombre}}");
         var v = Abrir(2);
         var tabla = v.GetVisualDescendants().OfType<DataGrid>().Single();
-        tabla.SelectedIndex = 0;
+        tabla.SelectedIndex = 0;   // «26.02 Luis», la lista va de más nuevo a más viejo
+        Dispatcher.UIThread.RunJobs();
         var datos = new DataTransfer();
         datos.Add(DataTransferItem.CreateFile(v.StorageProvider.TryGetFileFromPathAsync(new Uri(suelto)).Result!));
-        var punto = tabla.TranslatePoint(new(20, tabla.Bounds.Height - 20), v)!.Value;   // bajo las filas
-        v.DragDrop(punto, RawDragEventType.DragEnter, datos, DragDropEffects.Copy, RawInputModifiers.None);
-        v.DragDrop(punto, RawDragEventType.Drop, datos, DragDropEffects.Copy, RawInputModifiers.None);
-        Dispatcher.UIThread.RunJobs();
-        Assert.Equal("Para Ana", File.ReadAllText(Path.Combine(ruta, "Carta.txt")));
+        void Soltar(Control sobre, Point donde)
+        {
+            var punto = sobre.TranslatePoint(donde, v)!.Value;
+            v.DragDrop(punto, RawDragEventType.DragEnter, datos, DragDropEffects.Copy, RawInputModifiers.None);
+            v.DragDrop(punto, RawDragEventType.Drop, datos, DragDropEffects.Copy, RawInputModifiers.None);
+            Dispatcher.UIThread.RunJobs();
+        }
+        var filaAna = tabla.GetVisualDescendants().OfType<DataGridRow>().Single(f => f.DataContext is VentanaPrincipal.FilaProyecto { Nombre: "26.01 Ana" });
+        Soltar(filaAna, new(20, filaAna.Bounds.Height / 2));
+        Assert.Equal("Para Ana", File.ReadAllText(Path.Combine(ana, "Carta.txt")));
+        Assert.False(File.Exists(Path.Combine(luis, "Carta.txt")));
+        Soltar(tabla, new(20, tabla.Bounds.Height - 20));   // bajo las filas
+        Assert.Equal("Para Luis", File.ReadAllText(Path.Combine(luis, "Carta.txt")));
         v.Close();
     }
 
