@@ -215,18 +215,9 @@ public sealed partial class VentanaPrincipal
                 falloFormula = fallo;
             }
             var todos = Creador.PrepararValores(p, valores, tbNumero?.Text);
-            lbSeCreara.Text = Creador.LimpiarNombre(Creador.SustituirEnNombre(p.Patron, clave => Marca(clave, todos)));
+            lbSeCreara.Text = Creador.LimpiarNombre(Creador.SustituirEnNombre(p.Patron, clave => Creador.ResolverMarca(clave, todos, OpcionesCreacion.De(op), [])));
         }
         finally { calculando = false; }
-    }
-
-    /// <summary>Una marca del patrón con su valor (y su formato, con esa opción); null la deja tal cual.</summary>
-    private string? Marca(string clave, Dictionary<string, string> valores)
-    {
-        var i = op.MarcasConFormato ? clave.IndexOfAny(Creador.Separadores) : -1;
-        if (!valores.TryGetValue(Claves.Normalizar(i > 0 ? clave[..i] : clave), out var v)) return null;
-        v = Bloques.EnUnaLinea(v);
-        return i > 0 ? Creador.Formatear(v, clave[(i + 1)..], Idioma.Actual) : v;
     }
 
     /// <summary>Ctrl+Intro y el botón Crear.</summary>

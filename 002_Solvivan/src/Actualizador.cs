@@ -79,23 +79,7 @@ public static class Actualizador
 
     /// <summary>Resuelve una clave [Campo] o [Campo.:fmt] con los valores dados; null si es desconocida.</summary>
     private static string? ResolverCon(string clave, Dictionary<string, string> valores, OpcionesCreacion op,
-        List<string> sinValor)
-    {
-        var nombre = clave;
-        var fmt = "";
-        if (op.Formato)
-        {
-            int sep = clave.IndexOfAny(Creador.Separadores);
-            // A separator at position 0 does not count, so the whole key is kept as the field
-            // name.
-            if (sep > 0) { nombre = clave[..sep]; fmt = clave[(sep + 1)..]; }
-        }
-        if (!valores.TryGetValue(Claves.Normalizar(nombre), out var v)) return null;
-        // Las listas viven en el expediente como varias líneas (las de su marcador) o como «;;» (los
-        // campos de la llamada): un nombre de carpeta no admite saltos de línea.
-        v = Bloques.EnUnaLinea(v);
-        return fmt.Length == 0 ? v : Creador.Formatear(v, fmt, op.Idioma);
-    }
+        List<string> sinValor) => Creador.ResolverMarca(clave, valores, op, sinValor);
 
     /// <summary>El nombre de una entrada de la plantilla con los campos sustituidos.</summary>
     private static string NombreCon(string nombreOriginal, Dictionary<string, string> valores, OpcionesCreacion op,

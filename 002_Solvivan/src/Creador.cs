@@ -160,7 +160,7 @@ public static class Creador
     /// Si la clave va con formato (<c>{clave:formato}</c>) se la formatea. Comprueba antes si la clave
     /// existe para que una marca sin valor se conserve tal cual y se pueda avisar.
     /// </summary>
-    private static string? ResolverMarca(
+    public static string? ResolverMarca(
         string clave, Dictionary<string, string> valores, OpcionesCreacion op, List<string> sinValor)
     {
         var nombre = clave;
