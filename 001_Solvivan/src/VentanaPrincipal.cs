@@ -250,7 +250,7 @@ public sealed partial class VentanaPrincipal : Window
             {
                 Directory.CreateDirectory(nueva);
                 foreach (var p in plantillas)
-                    Mover(p.Carpeta, Path.Combine(nueva, Path.GetFileName(p.Carpeta)));
+                    Archivo.Mover(p.Carpeta, Path.Combine(nueva, Path.GetFileName(p.Carpeta)));
             }
             catch (Exception ex)
             {
@@ -260,20 +260,6 @@ public sealed partial class VentanaPrincipal : Window
         }
         cfg.Guardar();
         Recargar();
-    }
-
-    /// <summary>Mueve una carpeta; a otro disco, donde Directory.Move no llega, la copia y borra la original.</summary>
-    private static void Mover(string origen, string destino)
-    {
-        try { Directory.Move(origen, destino); }
-        catch (IOException) when (Directory.Exists(origen) && !Directory.Exists(destino))
-        {
-            foreach (var d in Directory.GetDirectories(origen, "*", SearchOption.AllDirectories).Prepend(origen))
-                Directory.CreateDirectory(Path.Combine(destino, Path.GetRelativePath(origen, d)));
-            foreach (var f in Directory.GetFiles(origen, "*", SearchOption.AllDirectories))
-                File.Copy(f, Path.Combine(destino, Path.GetRelativePath(origen, f)));
-            Directory.Delete(origen, true);
-        }
     }
 
     private async Task AbrirLicencia()

@@ -23,7 +23,21 @@ public static class Archivo
         if (Directory.Exists(destinoFinal))
             throw new IOException("Ya existe en el archivo:\n" + destinoFinal);
 
-        Directory.Move(rutaExpediente, destinoFinal);
+        Mover(rutaExpediente, destinoFinal);
         return destinoFinal;
+    }
+
+    /// <summary>Mueve una carpeta; a otro disco, donde Directory.Move no llega, la copia y borra la original.</summary>
+    public static void Mover(string origen, string destino)
+    {
+        try { Directory.Move(origen, destino); }
+        catch (IOException) when (Directory.Exists(origen) && !Directory.Exists(destino))
+        {
+            foreach (var d in Directory.GetDirectories(origen, "*", SearchOption.AllDirectories).Prepend(origen))
+                Directory.CreateDirectory(Path.Combine(destino, Path.GetRelativePath(origen, d)));
+            foreach (var f in Directory.GetFiles(origen, "*", SearchOption.AllDirectories))
+                File.Copy(f, Path.Combine(destino, Path.GetRelativePath(origen, f)));
+            Directory.Delete(origen, true);
+        }
     }
 }

@@ -495,7 +495,18 @@ public static class Creador
     private static int RellenarTexto(string fichero, Func<string, string?> resolver,
         Dictionary<string, string>? listas = null)
     {
-        var texto = File.ReadAllText(fichero, Encoding.UTF8);
+        // A file that is not valid UTF-8 was saved in the legacy Windows code page: it is read and
+        // written back in that one, so its accented letters survive.
+        Encoding codificacion = new UTF8Encoding(false, true);
+        string texto;
+        try { texto = File.ReadAllText(fichero, codificacion); }
+        catch (DecoderFallbackException)
+        {
+            codificacion = CodePagesEncodingProvider.Instance.GetEncoding(1252)!;
+            texto = File.ReadAllText(fichero, codificacion);
+        }
+        // XML and HTML take the value encoded, as the Office parts do, so "&" or "<" cannot break them.
+        var marcado = Path.GetExtension(fichero).ToLowerInvariant() is ".xml" or ".html" or ".htm";
         var n = 0;
         // Lists are expanded before marks so that marks inside the expanded rows are filled too,
         // and they count toward n.
@@ -505,12 +516,12 @@ public static class Creador
             var valor = resolver(m.Groups[1].Value);
             if (valor is null) return m.Value;  // sin valor: se queda la marca y no cuenta
             n++;
-            return valor;
+            return marcado ? WebUtility.HtmlEncode(valor) : valor;
         });
         // The file is written back only when something changed, keeping its bytes and date
         // otherwise.
         if (n > 0)
-            File.WriteAllText(fichero, resultado, new UTF8Encoding(false));
+            File.WriteAllText(fichero, resultado, codificacion);
         return n;
     }
 

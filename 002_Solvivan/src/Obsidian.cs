@@ -29,9 +29,10 @@ public static class Obsidian
         foreach (var c in p.Campos)
         {
             var clave = Claves.Normalizar(c.Id).Replace(' ', '_');
-            // Double quotes inside values become single quotes so the quoted YAML string is not
-            // cut short; fields with no value are still written as "".
-            nota.AppendLine($"{clave}: \"{(campos.TryGetValue(c.Id, out var v) ? v.Replace("\"", "'") : "")}\"");
+            // Backslashes are doubled so YAML does not read them as escapes, and double quotes
+            // become single quotes so the quoted string is not cut short; fields with no value are
+            // still written as "".
+            nota.AppendLine($"{clave}: \"{(campos.TryGetValue(c.Id, out var v) ? v.Replace("\\", "\\\\").Replace("\"", "'") : "")}\"");
         }
         // Backslashes become forward slashes so the path is not read as YAML escape sequences.
         nota.AppendLine($"carpeta: \"{r.Ruta.Replace("\\", "/")}\"");

@@ -44,14 +44,32 @@ public class CliTests
     {
         using var e = new Entorno();
         Directory.CreateDirectory(Path.Combine(e.Destino, "26.07 Antiguo"));
-        Convenio(e);
+        var legado = System.Text.Encoding.Latin1;   // un texto guardado en la página de códigos de Windows
+        File.WriteAllBytes(Path.Combine(Convenio(e).Arbol, "Señas.txt"), legado.GetBytes("Señas de {{Entidad}}"));
         var (codigo, salida, _) = Correr("--plantilla", "convenio", "--campo", "Entidad=ACME", "--campo", "Nombre=Obra", "--sin-abrir");
         Assert.Equal(0, codigo);
         var ruta = Path.Combine(e.Destino, "26.08 ACME");
         Assert.Contains(ruta, salida);
         Assert.Equal("Con ACME: Obra (26.08)", File.ReadAllText(Path.Combine(ruta, "Docs ACME", "Carta Obra.txt")));
+        Assert.Equal(legado.GetBytes("Señas de ACME"), File.ReadAllBytes(Path.Combine(ruta, "Señas.txt")));
         Assert.Equal("ACME", Marcador.Leer(ruta)!.Campos["Entidad"]);
         Assert.Equal(ruta, Assert.Single(Registro.Recientes()).Ruta);
+    }
+
+    [Fact]
+    public void Plantilla_ConNotaObsidian_EscribeLosCamposComoYaml()
+    {
+        using var e = new Entorno();
+        e.Pro();
+        var cfg = Config.Cargar();
+        cfg.Opciones = new Opciones { NotaObsidian = true, CarpetaNotas = Path.Combine(e.Raiz, "Notas") };
+        cfg.Guardar();
+        Convenio(e);
+        var (codigo, salida, _) = Correr("--plantilla", "Convenio", "--campo", "Entidad=ACME", "--campo", @"Nombre=C:\Obras\Nueva", "--sin-abrir");
+        Assert.Equal(0, codigo);
+        var nota = Path.Combine(e.Raiz, "Notas", "26.01 ACME.md");
+        Assert.Contains("nota: " + nota, salida);
+        Assert.Contains(@"nombre: ""C:\\Obras\\Nueva""", File.ReadAllLines(nota));   // la barra doblada, o YAML la lee como escape
     }
 
     [Theory]

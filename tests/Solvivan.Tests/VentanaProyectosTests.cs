@@ -129,6 +129,24 @@ public class VentanaProyectosTests
     }
 
     [AvaloniaFact]
+    public void Archivar_AOtroDisco_LoCopiaBajoElAnoYQuitaElOriginal()
+    {
+        var archivo = Path.Combine("/dev/shm", "solvivan-" + Guid.NewGuid().ToString("N"));   // otro sistema de ficheros que el temporal
+        using var e = new Entorno(new Opciones { EstadoExpedientes = true, Archivar = true, CarpetaArchivo = archivo });
+        e.Pro();
+        var ruta = Crear(e, Obra(e), "26.01", "Ana");
+        var v = Abrir(2);
+        try
+        {
+            Pulsar(v, Idioma.T("ex.archivar"));
+            Pulsar(Assert.Single(v.OwnedWindows), Idioma.T("si"));
+            Assert.Equal("Ana", File.ReadAllText(Path.Combine(archivo, DateTime.Now.Year.ToString(), "26.01 Ana", "Contrato.txt")));
+            Assert.False(Directory.Exists(ruta));
+        }
+        finally { v.Close(); if (Directory.Exists(archivo)) Directory.Delete(archivo, true); }
+    }
+
+    [AvaloniaFact]
     public void SinFasesNiMarcador_LoDiceSinTocarNada()
     {
         using var e = new Entorno(new Opciones { EstadoExpedientes = true, Fases = true, ActualizarExpediente = true });
