@@ -27,9 +27,9 @@ public static class Sistema
             info.ArgumentList.Add("tell application \"Finder\" to delete POSIX file \""
                 + ruta.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"");
             var osa = Process.Start(info)!;
-            // Waits at most 15 s; ExitCode is read right after, so the wait must have ended with
-            // the process.
-            osa.WaitForExit(15000);
+            // Waits at most 15 s; a Finder that has not answered by then is stopped and reported.
+            if (!osa.WaitForExit(15000))
+            { osa.Kill(); throw new IOException("No se pudo enviar a la papelera: el Finder no responde."); }
             if (osa.ExitCode != 0) throw new IOException(osa.StandardError.ReadToEnd());
             return;
         }
@@ -58,6 +58,12 @@ public static class Sistema
             + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
         if (Directory.Exists(ruta)) Directory.Move(ruta, destino);
         else File.Move(ruta, destino);
+        // The .trashinfo entry beside it lets file managers show the item and restore it.
+        string carpetaInfo = Path.Combine(Path.GetDirectoryName(carpeta)!, "info");
+        Directory.CreateDirectory(carpetaInfo);
+        File.WriteAllText(Path.Combine(carpetaInfo, Path.GetFileName(destino) + ".trashinfo"), "[Trash Info]\nPath="
+            + Uri.EscapeDataString(Path.GetFullPath(ruta)).Replace("%2F", "/")
+            + "\nDeletionDate=" + DateTime.Now.ToString("s") + "\n");
     }
 
     /// <summary>Windows: SHFileOperation con deshacer, que la deja en la papelera de reciclaje.</summary>
