@@ -95,7 +95,7 @@ public static class Actualizador
 
     private static void Recorrer(string arbol, string relViejo, string relNuevo, PlanActualizacion plan,
         Dictionary<string, string> viejos, Dictionary<string, string> nuevos, OpcionesCreacion op,
-        Func<string, string> RV, Func<string, string> RN)
+        Func<string, string> resolverViejo, Func<string, string> resolverNuevo)
     {
         foreach (var carpeta in Directory.GetDirectories(arbol))
         {
@@ -105,21 +105,21 @@ public static class Actualizador
             if (op.Condiciones && !Creador.EvaluarCondiciones(original, nuevos).ok) continue; // con estos cambios, fuera
             // Paths are tracked twice: the old names locate what is on disk now, and the new names
             // give the rename targets.
-            var viejo = Path.Combine(relViejo, NombreCon(original, viejos, op, RV));
-            var nuevo = Path.Combine(relNuevo, NombreCon(original, nuevos, op, RN));
+            var viejo = Path.Combine(relViejo, NombreCon(original, viejos, op, resolverViejo));
+            var nuevo = Path.Combine(relNuevo, NombreCon(original, nuevos, op, resolverNuevo));
             // Only the last segment is compared, because a parent rename is already listed as its
             // own entry.
             if (!string.Equals(Path.GetFileName(viejo), Path.GetFileName(nuevo), StringComparison.Ordinal))
                 plan.Carpetas.Add((viejo, nuevo));
-            Recorrer(carpeta, viejo, nuevo, plan, viejos, nuevos, op, RV, RN);
+            Recorrer(carpeta, viejo, nuevo, plan, viejos, nuevos, op, resolverViejo, resolverNuevo);
         }
         foreach (var fichero in Directory.GetFiles(arbol))
         {
             var original = Path.GetFileName(fichero);
             if (original.StartsWith("._") || original.StartsWith('.') || original.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase)) continue;
             if (op.Condiciones && !Creador.EvaluarCondiciones(original, nuevos).ok) continue;
-            var anterior = NombreCon(original, viejos, op, RV);
-            var siguiente = NombreCon(original, nuevos, op, RN);
+            var anterior = NombreCon(original, viejos, op, resolverViejo);
+            var siguiente = NombreCon(original, nuevos, op, resolverNuevo);
             // The file is looked for under the old folder names, because folders are renamed only
             // after the files.
             var enExpediente = Path.Combine(plan.Marcador.Ruta, relViejo, anterior);

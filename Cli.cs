@@ -165,9 +165,9 @@ public static class Cli
                 foreach (var c in plan.Ficheros)
                     Console.WriteLine($"  {c.Estado,-9} {c.Relativo}"
                         + (c.NombreNuevo != Path.GetFileName(c.Relativo) ? "  ->  " + c.NombreNuevo : ""));
-                var (ruta, copias, parches) = Actualizador.Aplicar(plan, OpcionesCreacion.De(cfg.OpcionesEfectivas), true);
+                var (ruta, copias, movidos) = Actualizador.Aplicar(plan, OpcionesCreacion.De(cfg.OpcionesEfectivas), true);
                 Console.WriteLine(ruta);
-                Console.WriteLine(Idioma.T("act.hecho", Path.GetFileName(ruta), copias, parches));
+                Console.WriteLine(Idioma.T("act.hecho", Path.GetFileName(ruta), copias, movidos));
                 return 0;
             }
             catch (Exception e)
@@ -207,45 +207,45 @@ public static class Cli
             Console.Error.WriteLine("falta --plantilla");
             return 2;
         }
-        var plantilla2 =
+        var elegida =
             plantillas.FirstOrDefault(p => p.Nombre.Equals(nombrePlantilla, StringComparison.OrdinalIgnoreCase));
-        if (plantilla2 == null)
+        if (elegida == null)
         {
             Console.Error.WriteLine("no hay ninguna plantilla llamada «" + nombrePlantilla + "»");
             return 2;
         }
         // The destination is resolved first because the next number is computed from it.
-        destino ??= plantilla2.DestinoExpandido();
-        numero ??= plantilla2.SiguienteNumero(destino);
+        destino ??= elegida.DestinoExpandido();
+        numero ??= elegida.SiguienteNumero(destino);
 
         // valores por defecto
-        foreach (var c in plantilla2.Campos)
+        foreach (var c in elegida.Campos)
             if (!campos.ContainsKey(c.Id) && !string.IsNullOrEmpty(c.Defecto))
                 campos[c.Id] = c.Defecto;
 
         // Formulas run after the defaults so they can use them, and before validation so computed
         // values are checked too.
         if (cfg.OpcionesEfectivas.CamposCalculados)
-            foreach (var error in Formulas.Calcular(plantilla2, campos))
+            foreach (var error in Formulas.Calcular(elegida, campos))
                 Console.Error.WriteLine("aviso: fórmula " + error);
 
-        var error2 = Validador.Comprobar(plantilla2, campos, cfg.OpcionesEfectivas);
-        if (error2 != null) { Console.Error.WriteLine(error2); return 2; }
+        var fallo = Validador.Comprobar(elegida, campos, cfg.OpcionesEfectivas);
+        if (fallo != null) { Console.Error.WriteLine(fallo); return 2; }
 
         try
         {
             // De never sets SiExiste, so the command-line choice, which defaults to Error, is
             // applied to the copy here.
             var opciones = OpcionesCreacion.De(cfg.OpcionesEfectivas) with { SiExiste = siExiste };
-            var resultado = Creador.Crear(plantilla2, campos, numero, destino, opciones);
+            var resultado = Creador.Crear(elegida, campos, numero, destino, opciones);
             // The creation is logged before the note. A failed note is only a warning, and the run
             // still exits with 0.
-            Registro.Apuntar(plantilla2.Nombre, numero, resultado.Nombre, resultado.Ruta);
+            Registro.Apuntar(elegida.Nombre, numero, resultado.Nombre, resultado.Ruta);
             if (cfg.OpcionesEfectivas.NotaObsidian)
                 try
                 {
                     Console.WriteLine("nota: " + Obsidian.EscribirNota(
-                        cfg.OpcionesEfectivas.CarpetaNotas, plantilla2, resultado, numero, campos));
+                        cfg.OpcionesEfectivas.CarpetaNotas, elegida, resultado, numero, campos));
                 }
                 catch (Exception e) { Console.Error.WriteLine("aviso: no se pudo escribir la nota: " + e.Message); }
             Console.WriteLine(resultado.Ruta);

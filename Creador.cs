@@ -242,7 +242,7 @@ public static class Creador
             case "letras" or "palabras" or "words":
                 return Formulas.Numero(valor) is { } letras ? Letras.EnLetras(letras, idioma) : valor;
             case "letrasmayus" or "palabrasmayus" or "wordsupper":
-                return Formulas.Numero(valor) is { } maus ? Letras.EnLetras(maus, idioma).ToUpper(cultura) : valor;
+                return Formulas.Numero(valor) is { } mayus ? Letras.EnLetras(mayus, idioma).ToUpper(cultura) : valor;
             case "entero" or "sinceros" or "integer":
                 // Math.Round uses banker's rounding, so 2.5 gives 2 and 3.5 gives 4.
                 return Formulas.Numero(valor) is { } entero ? Math.Round(entero).ToString("N0", cultura) : valor;

@@ -18,7 +18,7 @@ public sealed class Expediente
     /// </summary>
     public string Fase => Marcador?.Fase ?? "";
 
-    public (string, DateTime, int)? Plazo { get; set; }
+    public (string etiqueta, DateTime fecha, int dias)? Plazo { get; set; }
 
     public List<string> Faltan { get; } = [];
 

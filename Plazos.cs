@@ -11,14 +11,14 @@ public static class Plazos
     {
         if (m is null || (p.Fases.Count > 0 && m.Fase == p.Fases[^1])) return null;
         var valores = m.Normalizados();
-        (string, DateTime, int)? mejor = null;
+        (string etiqueta, DateTime fecha, int dias)? mejor = null;
         foreach (var c in p.Campos.Where(c => c.Plazo))
         {
             if (!valores.TryGetValue(Claves.Normalizar(c.Id), out var v)
                 || !DateTime.TryParseExact(v.Trim(), ["yyyy-MM-dd", "dd/MM/yyyy", "d/M/yyyy"],
                     System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var f))
                 continue;
-            if (mejor is null || f < mejor.Value.Item2)
+            if (mejor is null || f < mejor.Value.fecha)
                 mejor = (c.EtiquetaVisible, f, (f.Date - DateTime.Today).Days);
         }
         return mejor;

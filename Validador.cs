@@ -15,10 +15,10 @@ public static class Validador
     {
         foreach (var c in p.Campos)
         {
-            campos.TryGetValue(c.Id, out var v0);
+            campos.TryGetValue(c.Id, out var valor);
             // An absent value and whitespace are both treated as empty, and the checks use the
             // trimmed value.
-            string v = (v0 ?? "").Trim();
+            string v = (valor ?? "").Trim();
 
             if (c.Obligatorio && v.Length == 0)
                 return Idioma.T("obligatorio", c.EtiquetaVisible);

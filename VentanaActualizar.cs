@@ -29,8 +29,8 @@ public sealed class VentanaActualizar : Window
     readonly TextBlock lbNombreNuevo;
     PlanActualizacion? plan;
 
-    /// <summary>Nombre y nº de ficheros tras aplicar (<c>null</c> si se canceló).</summary>
-    public (string Nombre, int Ficheros, int Copias)? Resultado { get; private set; }
+    /// <summary>Ruta del expediente, ficheros regenerados y renombrados tras aplicar (<c>null</c> si se canceló).</summary>
+    public (string Expediente, int Copiados, int Movidos)? Resultado { get; private set; }
 
     public VentanaActualizar(Plantilla p, string ruta, Opciones opciones)
     {
@@ -133,9 +133,9 @@ public sealed class VentanaActualizar : Window
         {
             if (e.Row.DataContext is CambioFichero c && c.Editado) e.Row.Foreground = Tema.B(Tema.Ambar);
         };
-        Border marco2 = Tema.Marco(dgFicheros);
-        Grid.SetRow(marco2, 3);
-        fondo.Children.Add(marco2);
+        Border marcoFicheros = Tema.Marco(dgFicheros);
+        Grid.SetRow(marcoFicheros, 3);
+        fondo.Children.Add(marcoFicheros);
 
         var aviso = new TextBlock
         {

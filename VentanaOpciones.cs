@@ -63,22 +63,22 @@ public sealed class VentanaOpciones : Window
 
         // ruta de las plantillas
         tbPlantillas = Caja(config.Plantillas);
-        var fila0 = new DockPanel();
-        var examinar0 = Secundario(Idioma.T("examinar"), async () =>
+        var filaPlantillas = new DockPanel();
+        var examinarPlantillas = Secundario(Idioma.T("examinar"), async () =>
         {
             // The picker starts from the saved templates folder, not from the text being edited.
             var ruta = await Dialogos.ElegirCarpeta(this, Idioma.T("op.plantillas.elige"),
                 config.CarpetaPlantillas);
             if (ruta != null) tbPlantillas.Text = ruta;
         });
-        examinar0.Margin = new Thickness(8, 4, 0, 4);
-        examinar0.Padding = new Thickness(12, 7);
-        DockPanel.SetDock(examinar0, Dock.Right);
-        fila0.Children.Add(examinar0);
-        fila0.Children.Add(tbPlantillas);
+        examinarPlantillas.Margin = new Thickness(8, 4, 0, 4);
+        examinarPlantillas.Padding = new Thickness(12, 7);
+        DockPanel.SetDock(examinarPlantillas, Dock.Right);
+        filaPlantillas.Children.Add(examinarPlantillas);
+        filaPlantillas.Children.Add(tbPlantillas);
 
         panel.Children.Add(Grupo(Idioma.T("op.grupo.general"),
-            fila0, Tema.Ayuda(Idioma.T("op.plantillas.d"))));
+            filaPlantillas, Tema.Ayuda(Idioma.T("op.plantillas.d"))));
 
         // los formatos que pinta cada documento
         panel.Children.Add(Grupo(Idioma.T("op.grupo.documentos"),

@@ -21,7 +21,7 @@ public sealed partial class VentanaPrincipal
         public Expediente Expediente => e;
         public string Nombre => e.Nombre;
         public string Fase => e.Fase;
-        public string Plazo => e.Plazo is { } pz ? $"{Plazos.Texto(pz.Item3)} ({pz.Item2:yyyy-MM-dd})" : "";
+        public string Plazo => e.Plazo is { } pz ? $"{Plazos.Texto(pz.dias)} ({pz.fecha:yyyy-MM-dd})" : "";
         public string Estado => TextoEstado(e);
         public string Modificado => e.Modificado.ToString("yyyy-MM-dd HH:mm");
     }
@@ -202,7 +202,7 @@ public sealed partial class VentanaPrincipal
         var v = new VentanaActualizar(PlantillaProyectos!, e.Ruta, op);
         await v.ShowDialog(this);
         if (v.Resultado is not { } r) return;
-        Informar(Idioma.T("act.hecho", Path.GetFileName(r.Nombre), r.Ficheros, r.Copias));
+        Informar(Idioma.T("act.hecho", Path.GetFileName(r.Expediente), r.Copiados, r.Movidos));
         CargarProyectos();
     }
 
@@ -249,7 +249,7 @@ public sealed partial class VentanaPrincipal
             foreach (var e in Estado.Listar(p))
             {
                 var valores = e.Marcador?.Normalizados() ?? [];
-                Linea(new[] { p.Nombre, e.Nombre, e.Fase, e.Plazo is { } pz ? pz.Item2.ToString("yyyy-MM-dd") : "", TextoEstado(e) }
+                Linea(new[] { p.Nombre, e.Nombre, e.Fase, e.Plazo is { } pz ? pz.fecha.ToString("yyyy-MM-dd") : "", TextoEstado(e) }
                     .Concat(campos.Select(Claves.Normalizar)
                         .Select(k => propios.Contains(k) ? valores.GetValueOrDefault(k, "") : "")));
                 n++;
