@@ -24,7 +24,7 @@ public static class Dialogos
     /// </summary>
     private static Window Base(string titulo, double ancho, double alto, bool fijo = true)
     {
-        Window w = new()
+        return new Window
         {
             Title = titulo,
             Width = ancho, Height = fijo ? double.NaN : alto,
@@ -38,7 +38,6 @@ public static class Dialogos
             // de alt-tab) se reconozcan.
             Icon = App.IconoVentana
         };
-        return w;
     }
 
     /// <summary>

@@ -43,14 +43,14 @@ internal static class Program
         Licencia.Cargar();
 
         // Modo de órdenes: sin ventana
-        if (Solvivan.Cli.EsCli(args))
+        if (Cli.EsCli(args))
         {
             // En Windows, imprimir en la consola del padre.
             if (OperatingSystem.IsWindows())
                 try { AttachConsole(-1); } catch { }
             // UTF-8 output so accented text survives in the console.
             Console.OutputEncoding = System.Text.Encoding.UTF8;
-            int codigoCli = Solvivan.Cli.Ejecutar(args);
+            int codigoCli = Cli.Ejecutar(args);
             // Flush before returning the exit code so nothing buffered is lost when the process
             // ends.
             Console.Out.Flush();
@@ -59,7 +59,7 @@ internal static class Program
 
         // `Solvivan --ver-plantillas|--ver-expedientes|--ver-opciones|--ver-marcas|--ver-ayuda|--ver-licencia`
         // ARRANCA la aplicación en esa sección.
-        Program.Seccion = args.Contains("--ver-plantillas") ? 1
+        Seccion = args.Contains("--ver-plantillas") ? 1
             : args.Contains("--ver-expedientes") ? 2
             : args.Contains("--ver-opciones") ? 3
             : args.Contains("--ver-marcas") ? 4

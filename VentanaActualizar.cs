@@ -154,8 +154,7 @@ public sealed class VentanaActualizar : Window
         pie.Child = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Children = { botAplicar, botCancelar } };
         DockPanel.SetDock(pie, Dock.Bottom);
 
-        var raiz = new DockPanel { Children = { pie, fondo } };
-        Content = raiz;
+        Content = new DockPanel { Children = { pie, fondo } };
         KeyDown += (_, e) => { if (e.Key == Key.Escape) Close(); };
         // The first plan is made once the window opens, which leaves the error dialog an owner
         // window to show against.
@@ -202,7 +201,7 @@ public sealed class VentanaActualizar : Window
         catch (Exception ex) { await Dialogos.Mensaje(this, Idioma.T("error"), ex.Message, TipoMensaje.Error); }
     }
 
-    async System.Threading.Tasks.Task Aplicar()
+    async Task Aplicar()
     {
         // Pending cell edits are committed first so the values and ticks being edited are not
         // lost. If no plan exists yet, nothing is applied.

@@ -36,8 +36,7 @@ public sealed class VentanaAyuda : Window
         cerrar.Margin = new Avalonia.Thickness(16, 12, 16, 12);
         DockPanel.SetDock(cerrar, Dock.Bottom);
 
-        var raiz = new DockPanel { Children = { cerrar, marco } };
-        Content = raiz;
+        Content = new DockPanel { Children = { cerrar, marco } };
         KeyDown += (_, e) => { if (e.Key == Key.Escape) Close(); };
     }
 

@@ -147,12 +147,12 @@ public sealed class VentanaMarcas : Window
         foreach (var b in new[] { copiar, cerrar }) { b.Width = 120; b.Height = 36; b.Margin = new Thickness(8, 0, 0, 0); }
         var botones = new StackPanel { Orientation = Orientation.Horizontal };
         botones.Children.Add(copiar); botones.Children.Add(cerrar);
-        DockPanel.SetDock(botones, global::Avalonia.Controls.Dock.Right);
+        DockPanel.SetDock(botones, Dock.Right);
         pie.Children.Add(botones);
         pie.Children.Add(new TextBlock { Text = Idioma.T("marcas.pista"), FontSize = 12, Foreground = Tema.B(Tema.TextoSuave), VerticalAlignment = VerticalAlignment.Center, TextWrapping = Avalonia.Media.TextWrapping.Wrap });
         // The footer is added to the panel before the body so it docks at the bottom first, and
         // the body then fills the remaining space.
-        DockPanel.SetDock(pie, global::Avalonia.Controls.Dock.Bottom);
+        DockPanel.SetDock(pie, Dock.Bottom);
 
         Content = new DockPanel { Children = { pie, cuerpo } };
 

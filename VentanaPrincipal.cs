@@ -277,7 +277,7 @@ public sealed partial class VentanaPrincipal : Window
     private void AvisarPlazos()
     {
         if (!op.Plazos) return;
-        var n = plantillas.SelectMany(Solvivan.Estado.Listar).Count(e => e.Plazo is { } pz && pz.dias <= op.DiasAviso);
+        var n = plantillas.SelectMany(Estado.Listar).Count(e => e.Plazo is { } pz && pz.dias <= op.DiasAviso);
         if (n == 0) return;
         var texto = new TextBlock { Text = Idioma.T("plazos.banner", n, op.DiasAviso), Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap };
         banner = new Border { Background = Tema.B(Tema.Ambar), Padding = new Thickness(18, 8), Child = texto };
