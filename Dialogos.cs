@@ -178,7 +178,7 @@ public static class Dialogos
             if (!string.IsNullOrWhiteSpace(ayuda))
                 pila.Children.Add(new TextBlock
                 {
-                    Text = ayuda, FontSize = 12, Foreground = Tema.B(Tema.TextoSuave),
+                    Text = ayuda, FontSize = Tema.Pequena, Foreground = Tema.B(Tema.TextoSuave),
                     TextWrapping = TextWrapping.Wrap, Margin = new Thickness(4, 0, 0, 6)
                 });
         }

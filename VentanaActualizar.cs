@@ -74,7 +74,7 @@ public sealed class VentanaActualizar : Window
         fondo.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
 
         fondo.Children.Add(new TextBlock {
-            Text = Idioma.T("act.intro"), FontSize = 12, Foreground = Tema.B(Tema.TextoSuave),
+            Text = Idioma.T("act.intro"), FontSize = Tema.Pequena, Foreground = Tema.B(Tema.TextoSuave),
             TextWrapping = Avalonia.Media.TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8),
         });
 
@@ -110,7 +110,7 @@ public sealed class VentanaActualizar : Window
 
         // Caja del nombre: la casilla de renombrar y, al lado, el aviso si el nombre no cambia.
         chRenombrar = new CheckBox { IsChecked = true, Foreground = Tema.B(Tema.Texto) };
-        lbNombreNuevo = new TextBlock { FontSize = 12, Foreground = Tema.B(Tema.TextoSuave), Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+        lbNombreNuevo = new TextBlock { FontSize = Tema.Pequena, Foreground = Tema.B(Tema.TextoSuave), Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
         var cajaNombre = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 6), Children = { chRenombrar, lbNombreNuevo } };
         Grid.SetRow(cajaNombre, 2);
         fondo.Children.Add(cajaNombre);
@@ -139,7 +139,7 @@ public sealed class VentanaActualizar : Window
 
         var aviso = new TextBlock
         {
-            Text = Idioma.T("act.editado.aviso"), FontSize = 12, Foreground = Tema.B(Tema.TextoSuave), Margin = new Thickness(0, 6, 0, 6), TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+            Text = Idioma.T("act.editado.aviso"), FontSize = Tema.Pequena, Foreground = Tema.B(Tema.TextoSuave), Margin = new Thickness(0, 6, 0, 6), TextWrapping = Avalonia.Media.TextWrapping.Wrap,
         };
         Grid.SetRow(aviso, 4);
         fondo.Children.Add(aviso);

@@ -56,7 +56,7 @@ public sealed class VentanaAyuda : Window
             if (t.StartsWith("# "))
                 pila.Children.Add(new TextBlock
                 {
-                    Text = t[2..], FontSize = 16, FontWeight = Avalonia.Media.FontWeight.SemiBold,
+                    Text = t[2..], FontSize = Tema.Seccion, FontWeight = Avalonia.Media.FontWeight.SemiBold,
                     Foreground = Tema.B(Tema.Acento), Margin = new Avalonia.Thickness(0, pila.Children.Count > 0 ? 14 : 0, 0, 2),
                     TextWrapping = Avalonia.Media.TextWrapping.Wrap,
                 });

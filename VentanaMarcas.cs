@@ -149,7 +149,7 @@ public sealed class VentanaMarcas : Window
         botones.Children.Add(copiar); botones.Children.Add(cerrar);
         DockPanel.SetDock(botones, Dock.Right);
         pie.Children.Add(botones);
-        pie.Children.Add(new TextBlock { Text = Idioma.T("marcas.pista"), FontSize = 12, Foreground = Tema.B(Tema.TextoSuave), VerticalAlignment = VerticalAlignment.Center, TextWrapping = Avalonia.Media.TextWrapping.Wrap });
+        pie.Children.Add(new TextBlock { Text = Idioma.T("marcas.pista"), FontSize = Tema.Pequena, Foreground = Tema.B(Tema.TextoSuave), VerticalAlignment = VerticalAlignment.Center, TextWrapping = Avalonia.Media.TextWrapping.Wrap });
         // The footer is added to the panel before the body so it docks at the bottom first, and
         // the body then fills the remaining space.
         DockPanel.SetDock(pie, Dock.Bottom);

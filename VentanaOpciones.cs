@@ -212,7 +212,7 @@ public sealed class VentanaOpciones : Window
         p.Children.Add(new TextBlock
         {
             Text = titulo,
-            FontSize = 16,
+            FontSize = Seccion,
             FontWeight = FontWeight.SemiBold,
             Foreground = B(Tema.Texto),
             Margin = new Thickness(0, 0, 0, 6),
@@ -254,7 +254,7 @@ public sealed class VentanaOpciones : Window
         var desc = new TextBlock
         {
             Text = Idioma.T(clave + ".d"),
-            FontSize = 12,
+            FontSize = Pequena,
             Foreground = B(TextoSuave),
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(30, 0, 0, 0),
@@ -294,7 +294,7 @@ public sealed class VentanaOpciones : Window
         var texto = new TextBlock
         {
             Text = etiqueta,
-            FontSize = 12,
+            FontSize = Pequena,
             Foreground = B(TextoSuave),
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 8, 0),
@@ -319,7 +319,7 @@ public sealed class VentanaOpciones : Window
         var texto = new TextBlock
         {
             Text = etiqueta,
-            FontSize = 12,
+            FontSize = Pequena,
             Foreground = B(TextoSuave),
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 8, 0),
